@@ -222,7 +222,7 @@ public sealed partial class CircusGeometry
         var hazard = new CircusHazardGeometry { Plan = plan, Center = center, Rotation = q };
         Hazards.Add(hazard);
         float length = plan.Length;
-        float inset = plan.Kind == CircusHazardKind.Spikes ? .45f : 1.2f;
+        float inset = plan.Kind == MazeHazardKind.Parkour ? .45f : 1.2f;
         StreetLamp(center + q * new Vector3(2.25f, 0, -length / 2 + inset), 9000 + plan.Id * 2, true);
         StreetLamp(center + q * new Vector3(2.25f, 0, length / 2 - inset), 9001 + plan.Id * 2, true);
 
@@ -236,7 +236,7 @@ public sealed partial class CircusGeometry
             for (float x = -2.7f; x < 3f; x += .85f)
                 Spike(center + q * new Vector3(x, -5, z), .22f, 1.7f);
 
-        if (plan.Kind == CircusHazardKind.Spikes)
+        if (plan.Kind == MazeHazardKind.Parkour)
         {
             HazardLedge(center, q, -length / 2, -length / 2 + 1, yaw);
             // The far ledge is 1.8 deep when LandingCell is negative and 1 deep otherwise.

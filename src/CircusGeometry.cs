@@ -13,6 +13,11 @@ public sealed partial class CircusGeometry
     public const float CellSize = 7f;
     public const float HedgeHeight = 4.8f;
     public const float HedgeThickness = 1.05f;
+    // The spike volume in hazard space: out to the pit lining in x, from the pit bottom box up to
+    // the spike tips (spikes stand at -5 and reach 1.7 up).
+    public const float SpikeHitHalfX = 3.45f;
+    public const float SpikeHitTopOffset = -5f + 1.7f;
+    public const float SpikeHitBottomOffset = -5.2f;
     public readonly Transform Root;
     static Mesh? cubeMesh;
     static Mesh? sphereMesh;

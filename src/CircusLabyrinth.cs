@@ -166,7 +166,7 @@ internal static class CircusParkourRewards
         // Clears the state of any earlier visit first, so rewards never carry over between mazes.
         EndVisit();
         foreach (var hazard in stack.Hazards)
-            if (hazard.Kind == MazeHazardKind.ParkourBridge && hazard.Reward is not null)
+            if (hazard.Kind == MazeHazardKind.Parkour && hazard.Reward is not null)
                 pending.Add(new Pending { Plan = hazard, Position = worldPosition(hazard) });
     }
 

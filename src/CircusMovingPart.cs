@@ -44,7 +44,7 @@ public sealed class CircusMovingPart(Transform target, CircusMotionKind kind, in
         else if (Kind == CircusMotionKind.Horse) Target.localPosition = RestPosition + Vector3.up * (float)(Math.Sin(seconds * 1.1 + Index * .8) * .18);
         else
         {
-            bool vertical = Kind != CircusMotionKind.CarouselWagon;
+            bool vertical = Kind != CircusMotionKind.Carousel;
             float angle = CircusTiming.RideAngle(seconds, vertical) * (Kind == CircusMotionKind.Gondola ? -1 : 1);
             Target.localRotation = RestRotation * Quaternion.Euler(0, vertical ? 0 : angle, vertical ? angle : 0);
         }

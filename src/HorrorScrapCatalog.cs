@@ -2,8 +2,6 @@ using System;
 
 namespace CircusLabyrinth
 {
-    public enum HorrorScrapSize { Small, Medium, Large }
-
     /// <summary>One original item's immutable definition and catalog-owned rarity.</summary>
     public sealed class HorrorScrapDefinition
     {

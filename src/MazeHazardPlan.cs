@@ -2,13 +2,6 @@ using System;
 
 namespace CircusLabyrinth
 {
-    public enum MazeHazardKind
-    {
-        Corridor,
-        JumpGap,
-        FragileBridge
-    }
-
     public sealed class ParkourRewardPlan
     {
         public string ItemKey;
@@ -33,10 +26,10 @@ namespace CircusLabyrinth
         public const float WarningSeconds = 0.9f;
         public const float FragileHalfLength = 1.5f;
         /// <summary>
-        /// Corridors span 7 units per cell, so 21 with three cells and 14 with two; other kinds are
+        /// Parkour pits span 7 units per cell, so 21 with three cells and 14 with two; other kinds are
         /// 7.
         /// </summary>
-        public float Length => Kind == MazeHazardKind.Corridor
+        public float Length => Kind == MazeHazardKind.Parkour
             ? ThirdCell >= 0 ? 21 : 14 : 7;
         /// <summary>
         /// The last cell assigned in Cell, SecondCell, ThirdCell order; -1 marks an unused slot.
