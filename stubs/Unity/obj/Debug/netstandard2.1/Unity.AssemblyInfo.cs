@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Unity")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+15c04390f7dee508b978f912f2f48cb53bcae6ed")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+3ea4755aad79765ea636795f00954f515793c299")]
 [assembly: System.Reflection.AssemblyProductAttribute("Unity")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Unity")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
