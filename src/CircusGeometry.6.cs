@@ -68,7 +68,7 @@ namespace CircusLabyrinth {
         texture=new Texture2D(512,512,TextureFormat.RGBA32,true);
         // A hedge-foliage.png in TextureDirectory replaces the procedural hedge texture; every
         // other key is always generated.
-        if(key=="hedge"&&TextureDirectory!=null&&File.Exists(Path.Combine(TextureDirectory,"hedge-foliage.png"))){ImageConversion.LoadImage(texture,File.ReadAllBytes(Path.Combine(TextureDirectory,"hedge-foliage.png")));}else{var pixels=new Color[512*512];
+        if(key=="hedge"&&TextureDirectory!=null&&File.Exists(System.IO.Path.Combine(TextureDirectory,"hedge-foliage.png"))){ImageConversion.LoadImage(texture,File.ReadAllBytes(System.IO.Path.Combine(TextureDirectory,"hedge-foliage.png")));}else{var pixels=new Color[512*512];
       for(int y=0;y<512;y++)for(int x=0;x<512;x++){float nx=x/512f,ny=y/512f;float n=Noise(x,y),weave=SmoothNoise(x,y,64)*.6f+SmoothNoise(x,y,16)*.4f;Color o=Color.white*(.58f+.4f*n);
         // 128-pixel tiles give a 4x4 checker across the 512 texture, and a 2-pixel dark rim marks
         // each tile edge.
@@ -155,7 +155,7 @@ namespace CircusLabyrinth {
       // Triangles are wound so they face inward and the dome is visible from inside.
       for(int y=0;y<24;y++)for(int x=0;x<48;x++){int i=y*49+x,j=i+49;triangles.AddRange(new[]{i,i+1,j,i+1,j+1,j});}
       var sky=new Mesh{name="CircusInsideFacingSky",vertices=vertices,triangles=triangles.ToArray(),uv=uv};
-      sky.RecalculateNormals();Shape(sky,interior?new Vector3(0,30,0):new Vector3(-16,40,-100),Vector3.one,"sky");
+      sky.RecalculateNormals();Shape(sky,interior?new Vector3(0,30,0):new Vector3(-16,40,-100),Vector3.one,"sky",Quaternion.identity);
       Ball(interior?new Vector3(65,100,70):new Vector3(110,180,170),Vector3.one*(interior?15:24),"moon");
     }
     public void SetSkyVisible(bool visible){foreach(MeshRenderer renderer in Skies)if(renderer)renderer.enabled=visible;}

@@ -186,7 +186,7 @@ public sealed partial class CircusGeometry
             c.Ellipsoid(new(0, 1.22f, -.255f), new(.44f, .19f, .06f), "black", Quaternion.identity);
             for (int i = 0; i < 7; i++)
                 c.Box("ClownCrookedTooth", new(-.17f + i * .055f, 1.25f - (i % 2) * .025f, -.298f),
-                    new(.039f, .09f, .025f), "bone", rotationDegrees: i * 5);
+                    new(.039f, .09f, .025f), "bone", yaw: i * 5);
             // Puppeteer stick visibly passes through the lap.
             c.Rod(new(-.32f, .82f, 0), new(-.48f, .45f, -.20f), .18f, "red");
             c.Rod(new(-.48f, .45f, -.20f), new(-.31f, .25f, -.46f), .14f, "bone");
