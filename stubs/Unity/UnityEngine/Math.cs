@@ -127,26 +127,29 @@ namespace UnityEngine
 		{
 			get
 			{
-				Matrix4x4 m = Matrix4x4.Rotate(Normalize(this));
-				float sx = Mathf.Clamp(-m.m12, -1f, 1f), ex = (float)Math.Asin(sx), ey, ez;
-				if (Math.Abs(sx) < 0.9999f)
+				// Inverse of Euler: the rotation matrix is Ry * Rx * Rz.
+				Quaternion q = Normalize(this);
+				double x = q.x, y = q.y, z = q.z, w = q.w, m10 = 2 * (x * y + w * z), m11 = 1 - 2 * (x * x + z * z), cx = Math.Sqrt(m10 * m10 + m11 * m11), ex = Math.Atan2(-2 * (y * z - w * x), cx), ey, ez;
+				if (cx > 1e-4)
 				{
-					ey = (float)Math.Atan2(m.m02, m.m22);
-					ez = (float)Math.Atan2(m.m10, m.m11);
+					ey = Math.Atan2(2 * (x * z + w * y), 1 - 2 * (x * x + y * y));
+					ez = Math.Atan2(m10, m11);
 				}
 				else
 				{
-					ey = (float)Math.Atan2(-m.m20, m.m00);
-					ez = 0f;
+					ey = Math.Atan2(-2 * (x * z - w * y), 1 - 2 * (y * y + z * z));
+					ez = 0;
 				}
-				return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
+				return new Vector3(Wrap(ex), Wrap(ey), Wrap(ez));
 			}
 			set => this = Euler(value);
 		}
-		static float Wrap(float a)
+		static float Wrap(double r)
 		{
-			a %= 360f;
-			return a < 0f ? a + 360f : a >= 360f ? 0f : a;
+			float a = (float)(r * 180 / Math.PI % 360);
+			if (a < 0f)
+				a += 360f;
+			return a >= 360f || a == 0f ? 0f : a;
 		}
 		public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 		public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)

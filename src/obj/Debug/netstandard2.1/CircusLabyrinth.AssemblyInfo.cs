@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("CircusLabyrinth")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+3ea4755aad79765ea636795f00954f515793c299")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+f8c2d7a9a529a31b7941cd0aef213adb0f3d942f")]
 [assembly: System.Reflection.AssemblyProductAttribute("CircusLabyrinth")]
 [assembly: System.Reflection.AssemblyTitleAttribute("CircusLabyrinth")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Unity")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+3ea4755aad79765ea636795f00954f515793c299")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+19e58e3a05cb2da79f7c01df07cb59e1d3c2a2dd")]
 [assembly: System.Reflection.AssemblyProductAttribute("Unity")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Unity")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
