@@ -118,6 +118,7 @@ public partial class EntranceTeleport : NetworkBehaviour
 	}
 }
 
+[System.Serializable]
 public partial class InteractEvent : UnityEngine.Events.UnityEvent<PlayerControllerB> { }
 
 public partial class InteractTrigger : NetworkBehaviour

@@ -81,6 +81,7 @@ public partial class ItemGroup : ScriptableObject { }
 
 public partial class PhysicsProp : GrabbableObject { }
 
+[System.Serializable]
 public class Battery
 {
 	public bool empty;
@@ -131,6 +132,7 @@ public interface IHittable
 public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution }
 public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
 
+[System.Serializable]
 public partial class SpawnableEnemyWithRarity
 {
 	public EnemyType enemyType;
@@ -143,17 +145,22 @@ public partial class SpawnableEnemyWithRarity
 	}
 }
 
+[System.Serializable]
 public partial class SpawnableItemWithRarity
 {
 	public Item spawnableItem;
 	public int rarity;
 }
 
+[System.Serializable]
 public partial class SpawnableMapObject { }
+[System.Serializable]
 public partial class SpawnableOutsideObjectWithRarity { }
+[System.Serializable]
 public partial class RandomWeatherWithVariables { }
 public partial class LevelAmbienceLibrary : ScriptableObject { }
 
+[System.Serializable]
 public partial class IntWithRarity
 {
 	public int id;

@@ -74,6 +74,7 @@ namespace Unity.Netcode
 		}
 	}
 
+	[Serializable]
 	public class NetworkPrefab
 	{
 		public GameObject Prefab;
@@ -83,7 +84,7 @@ namespace Unity.Netcode
 	{
 		internal static readonly Dictionary<ulong, NetworkObject> Spawned = new Dictionary<ulong, NetworkObject>();
 		private static ulong nextId = 1;
-		internal uint GlobalObjectIdHash;
+		public uint GlobalObjectIdHash;
 		public ulong NetworkObjectId { get; private set; }
 		public bool IsSpawned { get; private set; }
 
@@ -108,7 +109,14 @@ namespace Unity.Netcode
 	public partial class NetworkBehaviour : MonoBehaviour
 	{
 		public NetworkManager NetworkManager => NetworkManager.Singleton;
-		public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
+		public NetworkObject NetworkObject
+		{
+			get
+			{
+				for (var t = transform; t != null; t = t.parent) if (t.GetComponent<NetworkObject>() is var found && found != null) return found;
+				return null;
+			}
+		}
 		public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
 		public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
 	}
