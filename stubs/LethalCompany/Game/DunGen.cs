@@ -31,7 +31,9 @@ namespace DunGen
 		public bool IsGenerating { get; private set; }
 		public Dungeon CurrentDungeon { get; private set; }
 		public event GenerationStatusDelegate OnGenerationStatusChanged;
+#pragma warning disable CS0067
 		public event Action Retrying;
+#pragma warning restore CS0067
 
 		// Builds an empty dungeon object under Root: the host places the generated tiles (it stands in for the
 		// tile prefabs of a dungeon flow). Every attempt succeeds, so Retrying is never raised here.

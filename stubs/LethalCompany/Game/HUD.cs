@@ -24,7 +24,7 @@ public partial class HUDManager : NetworkBehaviour
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void Update()
 	{
-		if (Clock.canvasGroup != null) Clock.canvasGroup.alpha = Mathf.Lerp(Clock.canvasGroup.alpha, Clock.targetAlpha, 10f * Time.deltaTime);
+		if (Clock.canvasGroup != null) Clock.canvasGroup.alpha += (Clock.targetAlpha - Clock.canvasGroup.alpha) * Mathf.Clamp01(10f * Time.deltaTime);
 		if (playerPingingScan > -1f) playerPingingScan -= Time.deltaTime;
 		var player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
 		if (player == null) return;

@@ -36,7 +36,7 @@ namespace GameNetcodeStuff
 
 		public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true)
 		{
-			if (withRotation) transform.eulerAngles = new Vector3(0f, rot, 0f);
+			if (withRotation) transform.rotation = Quaternion.Euler(0f, rot, 0f);
 			if (thisController != null) thisController.enabled = false;
 			transform.position = pos;
 			if (thisController != null && enableController) thisController.enabled = true;
@@ -101,7 +101,7 @@ public partial class EntranceTeleport : NetworkBehaviour
 			return;
 		}
 		var player = GameNetworkManager.Instance.localPlayerController;
-		player.TeleportPlayer(exitPoint.position, true, exitPoint.eulerAngles.y);
+		player.TeleportPlayer(exitPoint.position, true, exitPoint.rotation.eulerAngles.y);
 		player.isInElevator = false;
 		player.isInHangarShipRoom = false;
 		player.isInsideFactory = isEntranceToBuilding;
