@@ -80,7 +80,7 @@ namespace Unity.AI.Navigation
 		public void BuildNavMesh()
 		{
 			RemoveData();
-			var found = collectObjects == CollectObjects.Children ? GetComponentsInChildren<Component>() : FindObjectsOfType<Component>();
+			var found = collectObjects == CollectObjects.Children ? GetComponentsInChildren<Component>(false) : FindObjectsOfType<Component>();
 			built = found.Where(c => (layerMask.value & 1 << c.gameObject.layer) != 0).Select(c =>
 					useGeometry == NavMeshCollectGeometry.PhysicsColliders ? c is Collider k && k.enabled && !k.isTrigger ? k.bounds : (Bounds?)null
 					: c is Renderer r && r.enabled ? r.bounds : (Bounds?)null)

@@ -47,10 +47,9 @@ namespace UnityEngine
 		public override int GetHashCode() => id;
 		public override string ToString() => destroyed ? "null" : name + " (" + GetType().FullName + ")";
 
-		public static void Destroy(Object obj) => Destroy(obj, 0f);
-		public static void Destroy(Object obj, float t)
+		public static void Destroy(Object obj)
 		{
-			if (obj) Engine.DestroyLater(obj, t);
+			if (obj) Engine.DestroyLater(obj, 0);
 		}
 		public static void DestroyImmediate(Object obj)
 		{
@@ -70,16 +69,14 @@ namespace UnityEngine
 		public static T[] FindObjectsOfType<T>() where T : Object => all.OfType<T>().Where(o => o && !Hidden(o) && (!(o is Component c) || c.gameObject.activeInHierarchy)).ToArray();
 		static bool Hidden(Object o) => ((int)o.hideFlags & (int)HideFlags.DontSave) != 0 || o is Component c && ((int)c.gameObject.hideFlags & (int)HideFlags.DontSave) != 0;
 
-		public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
+		public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null);
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
 		{
-			var copy = Clone(original, parent, false, t => t.SetPositionAndRotation(position, rotation));
-			return copy;
+			return Clone(original, parent, t => t.SetPositionAndRotation(position, rotation));
 		}
-		public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => Clone(original, parent, instantiateInWorldSpace, null);
 
-		static T Clone<T>(T original, Transform parent, bool worldStays, Action<Transform> place) where T : Object
+		static T Clone<T>(T original, Transform parent, Action<Transform> place) where T : Object
 		{
 			if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
 			var source = original as GameObject ?? (original as Component)?.gameObject;
@@ -95,7 +92,7 @@ namespace UnityEngine
 			var root = CloneTree(source, map);
 			foreach (var pair in map.ToArray()) CopyFields((Object)pair.Key, (Object)pair.Value, map);
 			root.name = source.name + "(Clone)";
-			if (parent) root.transform.SetParent(parent, worldStays);
+			if (parent) root.transform.SetParent(parent, false);
 			place?.Invoke(root.transform);
 			root.NotifyActive(false);
 			return (T)map[original];
@@ -199,7 +196,7 @@ namespace UnityEngine
 	public partial class ScriptableObject : Object
 	{
 		public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-		public static ScriptableObject CreateInstance(Type type)
+		static ScriptableObject CreateInstance(Type type)
 		{
 			var made = (ScriptableObject)Activator.CreateInstance(type, true);
 			Engine.Send(made, "Awake");
@@ -217,11 +214,6 @@ namespace UnityEngine
 		public string tag = "Untagged";
 		public Transform transform { get; }
 
-		public GameObject() : this("New Game Object") { }
-		public GameObject(string name, params Type[] components) : this(name)
-		{
-			foreach (var type in components) AddComponent(type);
-		}
 		public GameObject(string name)
 		{
 			this.name = name;
@@ -230,11 +222,9 @@ namespace UnityEngine
 			SceneManager.Move(this, SceneManager.active);
 		}
 
-		public GameObject gameObject => this;
 		public bool activeSelf => active;
 		public bool activeInHierarchy => active && !destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 		public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
-		public bool CompareTag(string tag) => this.tag == tag;
 
 		public void SetActive(bool value)
 		{
@@ -274,10 +264,10 @@ namespace UnityEngine
 		}
 
 		public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-		public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-		public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-		public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+		internal T[] GetComponents<T>() => components.OfType<T>().ToArray();
+
 		public T GetComponentInChildren<T>(bool includeInactive) => Below(includeInactive).OfType<T>().FirstOrDefault();
+
 		public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 		public T[] GetComponentsInChildren<T>(bool includeInactive) => Below(includeInactive).OfType<T>().ToArray();
 		IEnumerable<Component> Below(bool includeInactive)
@@ -332,13 +322,14 @@ namespace UnityEngine
 	{
 		public GameObject gameObject { get; internal set; }
 		public Transform transform => gameObject.transform;
+
 		public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 		public bool CompareTag(string tag) => gameObject.tag == tag;
 		public T GetComponent<T>() => gameObject.GetComponent<T>();
-		public Component GetComponent(Type type) => gameObject.GetComponent(type);
 		public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-		public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
+
 		public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
+
 		public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
 		public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
@@ -411,13 +402,10 @@ namespace UnityEngine
 			return Engine.Start(this, routine);
 		}
 		public void StopCoroutine(Coroutine routine) => routine?.Stop();
-		public void StopAllCoroutines() => Engine.StopCoroutines(this);
 	}
 
 	public static partial class Debug
 	{
-		public static void Log(object message) => Console.WriteLine("[Info   : Unity Log] " + message);
-		public static void LogWarning(object message) => Console.WriteLine("[Warning: Unity Log] " + message);
 		public static void LogError(object message) => Console.WriteLine("[Error  : Unity Log] " + message);
 		public static void LogException(Exception exception) => Console.WriteLine("[Error  : Unity Log] " + exception);
 	}

@@ -8,8 +8,6 @@ namespace UnityEngine
 	{
 		const float aspect = 16f / 9f;
 		public float fieldOfView = 60;
-		public float nearClipPlane = .3f;
-		public float farClipPlane = 1000;
 		public bool useOcclusionCulling = true;
 		public static Camera[] allCameras => Object.all.OfType<Camera>().Where(c => c && c.isActiveAndEnabled).ToArray();
 

@@ -14,12 +14,8 @@ namespace UnityEngine
 		public Quaternion localRotation = Quaternion.identity;
 		public Vector3 localScale = Vector3.one;
 
-		public Transform parent
-		{
-			get => parentTransform;
-			set => SetParent(value, true);
-		}
-		public Transform root => parentTransform is null ? this : parentTransform.root;
+		public Transform parent => parentTransform;
+		internal Transform root => parentTransform is null ? this : parentTransform.root;
 
 		public Vector3 position
 		{
@@ -64,7 +60,7 @@ namespace UnityEngine
 		}
 		public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
-		public void SetParent(Transform parent) => SetParent(parent, true);
+		
 		public void SetParent(Transform parent, bool worldPositionStays)
 		{
 			if (ReferenceEquals(parent, parentTransform)) return;

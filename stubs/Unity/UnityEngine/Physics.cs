@@ -67,14 +67,6 @@ namespace UnityEngine
 
 	public partial class CharacterController : Collider
 	{
-		public Vector3 center;
-		public float radius = .5f;
-		public float height = 2;
-		internal override Bounds WorldBounds()
-		{
-			float half = Math.Max(0, height / 2 - radius);
-			return Spheres(center + Vector3.down * half, center + Vector3.up * half, radius);
-		}
 		// Nothing in the world collides, so the whole motion is applied.
 		public CollisionFlags Move(Vector3 motion)
 		{

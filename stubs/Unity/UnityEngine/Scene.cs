@@ -9,7 +9,7 @@ namespace UnityEngine.SceneManagement
 
 	public partial struct Scene
 	{
-		public int handle { get; }
+		internal int handle { get; }
 		internal Scene(int handle) => this.handle = handle;
 		SceneManager.Data data => SceneManager.scenes.TryGetValue(handle, out var d) ? d : null;
 		public string name => data?.name;

@@ -8,7 +8,7 @@ namespace UnityEngine.Networking
 	public partial class UnityWebRequest : IDisposable
 	{
 		public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-		public string url { get; }
+		readonly string url;
 		public int timeout;
 		public Result result { get; private set; }
 		public string error { get; private set; }
@@ -39,7 +39,7 @@ namespace UnityEngine.Networking
 			{
 				Fail(Result.ConnectionError, "Cannot resolve destination host");
 			}
-			return new UnityWebRequestAsyncOperation { webRequest = this, isDone = true };
+			return new UnityWebRequestAsyncOperation { isDone = true };
 		}
 		void Fail(Result r, string message)
 		{
@@ -48,10 +48,7 @@ namespace UnityEngine.Networking
 		}
 	}
 
-	public partial class UnityWebRequestAsyncOperation : AsyncOperation
-	{
-		public UnityWebRequest webRequest { get; internal set; }
-	}
+	public partial class UnityWebRequestAsyncOperation : AsyncOperation { }
 
 	public partial class DownloadHandler
 	{
