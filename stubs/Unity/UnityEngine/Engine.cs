@@ -14,6 +14,7 @@ namespace UnityEngine
 		static readonly List<(Object target, double at)> doomed = new List<(Object, double)>();
 		static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 		internal static event Action<float> Ticking;
+		internal static bool dirty;
 
 		public static void Frame(float deltaTime = 1f / 60)
 		{
@@ -34,8 +35,12 @@ namespace UnityEngine
 				doomed.Remove(d);
 				if (d.target) d.target.Teardown();
 			}
-			behaviours.RemoveAll(b => b.destroyed);
-			Object.all.RemoveAll(o => o.destroyed);
+			if (dirty)
+			{
+				behaviours.RemoveAll(b => b.destroyed);
+				Object.all.RemoveAll(o => o.destroyed);
+				dirty = false;
+			}
 			Input.EndFrame();
 		}
 

@@ -57,7 +57,7 @@ namespace UnityEngine
 		}
 		internal virtual void Teardown()
 		{
-			destroyed = true;
+			destroyed = Engine.dirty = true;
 		}
 
 		public static void DontDestroyOnLoad(Object target)
@@ -159,32 +159,39 @@ namespace UnityEngine
 			return t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t) || (t.IsValueType || t.IsSerializable) && !typeof(Delegate).IsAssignableFrom(t) && !t.IsGenericType;
 		}
 
+		// Arrays, lists, structs and serializable classes are copied member by member, so references inside them are remapped too.
 		static object CopyValue(object value, Dictionary<object, object> map, bool engine)
 		{
-			if (value is null || value is string || value.GetType().IsPrimitive || value.GetType().IsEnum) return value;
+			var type = value?.GetType();
+			if (value is null || value is string || type.IsValueType && Plain(type)) return value;
 			if (value is Object o) return map.TryGetValue(o, out var mapped) ? mapped : o;
 			if (value is Events.UnityEventBase e) return e.CopyFor(map);
-			if (engine) return value is Array a ? a.Clone() : value;
 			if (value is Array array)
 			{
-				var copy = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
-				for (int i = 0; i < array.Length; i++) copy.SetValue(CopyValue(array.GetValue(i), map, false), i);
+				var copy = Array.CreateInstance(type.GetElementType(), array.Length);
+				for (int i = 0; i < array.Length; i++) copy.SetValue(CopyValue(array.GetValue(i), map, engine), i);
 				return copy;
 			}
-			if (value is IList list && value.GetType().IsGenericType)
+			if (value is IList list && type.IsGenericType)
 			{
-				var copy = (IList)Activator.CreateInstance(value.GetType());
-				foreach (var item in list) copy.Add(CopyValue(item, map, false));
+				var copy = (IList)Activator.CreateInstance(type);
+				foreach (var item in list) copy.Add(CopyValue(item, map, engine));
 				return copy;
 			}
-			var type = value.GetType();
-			if (type.IsValueType && type.Namespace != null && type.Namespace.StartsWith("UnityEngine")) return value;
-			var made = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+			if (engine && !type.IsValueType) return value;
+			var made = type.IsValueType ? value : type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
 				? Activator.CreateInstance(type, true) : System.Runtime.Serialization.FormatterServices.GetUninitializedObject(type);
 			for (var t = type; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
 				foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-					if (Serialized(f)) f.SetValue(made, CopyValue(f.GetValue(value), map, false));
+					if (engine || Serialized(f)) f.SetValue(made, CopyValue(f.GetValue(value), map, engine));
 			return made;
+		}
+		static readonly Dictionary<Type, bool> plain = new Dictionary<Type, bool>();
+		static bool Plain(Type t)
+		{
+			if (t.IsPrimitive || t.IsEnum) return true;
+			if (!plain.TryGetValue(t, out var p)) plain[t] = p = t.IsValueType && t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).All(f => Plain(f.FieldType));
+			return p;
 		}
 	}
 
@@ -296,7 +303,7 @@ namespace UnityEngine
 			foreach (var c in components.ToArray()) c.Teardown();
 			transform.Detach();
 			SceneManager.Move(this, 0);
-			destroyed = true;
+			destroyed = Engine.dirty = true;
 		}
 
 		// Built-in primitive meshes are shared assets: every primitive of a type uses the same Mesh.
@@ -361,7 +368,7 @@ namespace UnityEngine
 			if (awoken) OnTeardown();
 			if (this is MonoBehaviour m) Engine.StopCoroutines(m);
 			gameObject.components.Remove(this);
-			destroyed = true;
+			destroyed = Engine.dirty = true;
 		}
 	}
 
