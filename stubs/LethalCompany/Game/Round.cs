@@ -103,7 +103,7 @@ public partial class RoundManager : NetworkBehaviour
 		var weights = level.spawnableScrap.Select(s => s.rarity).ToArray();
 		int count = random.Next(level.minScrap, level.maxScrap);
 		var toSpawn = new List<Item>();
-		for (int i = 0; i < count && weights.Sum() > 0; i++) toSpawn.Add(level.spawnableScrap[WeightedIndex(weights, random)].spawnableItem);
+		if (weights.Sum() > 0) for (int i = 0; i < count; i++) toSpawn.Add(level.spawnableScrap[WeightedIndex(weights, random)].spawnableItem);
 		var spawns = Object.FindObjectsOfType<RandomScrapSpawn>();
 		var references = new List<NetworkObjectReference>();
 		var values = new List<int>();
