@@ -232,6 +232,7 @@ namespace UnityEngine
 		public bool activeSelf => active;
 		public bool activeInHierarchy => active && !destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 		public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
+		public bool CompareTag(string tag) => this.tag == tag;
 
 		public void SetActive(bool value)
 		{
@@ -335,6 +336,7 @@ namespace UnityEngine
 		public T GetComponent<T>() => gameObject.GetComponent<T>();
 		public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 
+		public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
 		public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
 
 		public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
@@ -413,6 +415,7 @@ namespace UnityEngine
 
 	public static partial class Debug
 	{
+		public static void Log(object message) => Console.WriteLine("[Info   : Unity Log] " + message);
 		public static void LogError(object message) => Console.WriteLine("[Error  : Unity Log] " + message);
 		public static void LogException(Exception exception) => Console.WriteLine("[Error  : Unity Log] " + exception);
 	}
