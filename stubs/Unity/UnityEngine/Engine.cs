@@ -51,7 +51,7 @@ namespace UnityEngine
 
 		public static void Quit()
 		{
-			foreach (var b in Live()) Send(b, "OnApplicationQuit");
+			foreach (var b in Live()) if (b.gameObject.activeInHierarchy) Send(b, "OnApplicationQuit");
 		}
 
 		static MonoBehaviour[] Live() => behaviours.Where(b => !b.destroyed && !(b.gameObject is null)).ToArray();

@@ -104,7 +104,6 @@ namespace UnityEngine
 			go.active = source.active;
 			go.layer = source.layer;
 			go.tag = source.tag;
-			go.hideFlags = source.hideFlags;
 			map[source] = go;
 			map[source.transform] = go.transform;
 			foreach (var c in source.components)
@@ -127,7 +126,6 @@ namespace UnityEngine
 		// [SerializeField], of serializable types. References into the copied hierarchy point at the copies.
 		static void CopyFields(Object from, Object to, Dictionary<object, object> map)
 		{
-			to.hideFlags = from.hideFlags;
 			if (from is Transform ft)
 			{
 				var tt = (Transform)to;
