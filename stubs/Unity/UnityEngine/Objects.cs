@@ -300,8 +300,7 @@ namespace UnityEngine
 			}
 			foreach (var child in transform.children.ToArray()) child.gameObject.Teardown();
 			foreach (var c in components.ToArray()) c.Teardown();
-			transform.Detach();
-			SceneManager.Move(this, 0);
+			if (transform.parent is null || !transform.parent.gameObject.tearing) transform.Detach();
 			destroyed = Engine.dirty = true;
 		}
 
