@@ -47,10 +47,9 @@ namespace UnityEngine
 		public override int GetHashCode() => id;
 		public override string ToString() => destroyed ? "null" : name + " (" + GetType().FullName + ")";
 
-		public static void Destroy(Object obj) => Destroy(obj, 0f);
-		public static void Destroy(Object obj, float t)
+		public static void Destroy(Object obj)
 		{
-			if (obj) Engine.DestroyLater(obj, t);
+			if (obj) Engine.DestroyLater(obj, 0);
 		}
 		public static void DestroyImmediate(Object obj)
 		{
@@ -58,7 +57,7 @@ namespace UnityEngine
 		}
 		internal virtual void Teardown()
 		{
-			destroyed = true;
+			destroyed = Engine.dirty = true;
 		}
 
 		public static void DontDestroyOnLoad(Object target)
@@ -70,16 +69,14 @@ namespace UnityEngine
 		public static T[] FindObjectsOfType<T>() where T : Object => all.OfType<T>().Where(o => o && !Hidden(o) && (!(o is Component c) || c.gameObject.activeInHierarchy)).ToArray();
 		static bool Hidden(Object o) => ((int)o.hideFlags & (int)HideFlags.DontSave) != 0 || o is Component c && ((int)c.gameObject.hideFlags & (int)HideFlags.DontSave) != 0;
 
-		public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
+		public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null);
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
 		{
-			var copy = Clone(original, parent, false, t => t.SetPositionAndRotation(position, rotation));
-			return copy;
+			return Clone(original, parent, t => t.SetPositionAndRotation(position, rotation));
 		}
-		public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => Clone(original, parent, instantiateInWorldSpace, null);
 
-		static T Clone<T>(T original, Transform parent, bool worldStays, Action<Transform> place) where T : Object
+		static T Clone<T>(T original, Transform parent, Action<Transform> place) where T : Object
 		{
 			if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
 			var source = original as GameObject ?? (original as Component)?.gameObject;
@@ -95,7 +92,7 @@ namespace UnityEngine
 			var root = CloneTree(source, map);
 			foreach (var pair in map.ToArray()) CopyFields((Object)pair.Key, (Object)pair.Value, map);
 			root.name = source.name + "(Clone)";
-			if (parent) root.transform.SetParent(parent, worldStays);
+			if (parent) root.transform.SetParent(parent, false);
 			place?.Invoke(root.transform);
 			root.NotifyActive(false);
 			return (T)map[original];
@@ -107,7 +104,6 @@ namespace UnityEngine
 			go.active = source.active;
 			go.layer = source.layer;
 			go.tag = source.tag;
-			go.hideFlags = source.hideFlags;
 			map[source] = go;
 			map[source.transform] = go.transform;
 			foreach (var c in source.components)
@@ -130,7 +126,6 @@ namespace UnityEngine
 		// [SerializeField], of serializable types. References into the copied hierarchy point at the copies.
 		static void CopyFields(Object from, Object to, Dictionary<object, object> map)
 		{
-			to.hideFlags = from.hideFlags;
 			if (from is Transform ft)
 			{
 				var tt = (Transform)to;
@@ -162,32 +157,39 @@ namespace UnityEngine
 			return t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t) || (t.IsValueType || t.IsSerializable) && !typeof(Delegate).IsAssignableFrom(t) && !t.IsGenericType;
 		}
 
+		// Arrays, lists, structs and serializable classes are copied member by member, so references inside them are remapped too.
 		static object CopyValue(object value, Dictionary<object, object> map, bool engine)
 		{
-			if (value is null || value is string || value.GetType().IsPrimitive || value.GetType().IsEnum) return value;
+			var type = value?.GetType();
+			if (value is null || value is string || type.IsValueType && Plain(type)) return value;
 			if (value is Object o) return map.TryGetValue(o, out var mapped) ? mapped : o;
 			if (value is Events.UnityEventBase e) return e.CopyFor(map);
-			if (engine) return value is Array a ? a.Clone() : value;
 			if (value is Array array)
 			{
-				var copy = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
-				for (int i = 0; i < array.Length; i++) copy.SetValue(CopyValue(array.GetValue(i), map, false), i);
+				var copy = Array.CreateInstance(type.GetElementType(), array.Length);
+				for (int i = 0; i < array.Length; i++) copy.SetValue(CopyValue(array.GetValue(i), map, engine), i);
 				return copy;
 			}
-			if (value is IList list && value.GetType().IsGenericType)
+			if (value is IList list && type.IsGenericType)
 			{
-				var copy = (IList)Activator.CreateInstance(value.GetType());
-				foreach (var item in list) copy.Add(CopyValue(item, map, false));
+				var copy = (IList)Activator.CreateInstance(type);
+				foreach (var item in list) copy.Add(CopyValue(item, map, engine));
 				return copy;
 			}
-			var type = value.GetType();
-			if (type.IsValueType && type.Namespace != null && type.Namespace.StartsWith("UnityEngine")) return value;
-			var made = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+			if (engine && !type.IsValueType) return value;
+			var made = type.IsValueType ? value : type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
 				? Activator.CreateInstance(type, true) : System.Runtime.Serialization.FormatterServices.GetUninitializedObject(type);
 			for (var t = type; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
 				foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-					if (Serialized(f)) f.SetValue(made, CopyValue(f.GetValue(value), map, false));
+					if (engine || Serialized(f)) f.SetValue(made, CopyValue(f.GetValue(value), map, engine));
 			return made;
+		}
+		static readonly Dictionary<Type, bool> plain = new Dictionary<Type, bool>();
+		static bool Plain(Type t)
+		{
+			if (t.IsPrimitive || t.IsEnum) return true;
+			if (!plain.TryGetValue(t, out var p)) plain[t] = p = t.IsValueType && t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).All(f => Plain(f.FieldType));
+			return p;
 		}
 	}
 
@@ -199,7 +201,7 @@ namespace UnityEngine
 	public partial class ScriptableObject : Object
 	{
 		public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-		public static ScriptableObject CreateInstance(Type type)
+		static ScriptableObject CreateInstance(Type type)
 		{
 			var made = (ScriptableObject)Activator.CreateInstance(type, true);
 			Engine.Send(made, "Awake");
@@ -217,11 +219,6 @@ namespace UnityEngine
 		public string tag = "Untagged";
 		public Transform transform { get; }
 
-		public GameObject() : this("New Game Object") { }
-		public GameObject(string name, params Type[] components) : this(name)
-		{
-			foreach (var type in components) AddComponent(type);
-		}
 		public GameObject(string name)
 		{
 			this.name = name;
@@ -230,7 +227,6 @@ namespace UnityEngine
 			SceneManager.Move(this, SceneManager.active);
 		}
 
-		public GameObject gameObject => this;
 		public bool activeSelf => active;
 		public bool activeInHierarchy => active && !destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 		public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
@@ -274,10 +270,10 @@ namespace UnityEngine
 		}
 
 		public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-		public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-		public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-		public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+		internal T[] GetComponents<T>() => components.OfType<T>().ToArray();
+
 		public T GetComponentInChildren<T>(bool includeInactive) => Below(includeInactive).OfType<T>().FirstOrDefault();
+
 		public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 		public T[] GetComponentsInChildren<T>(bool includeInactive) => Below(includeInactive).OfType<T>().ToArray();
 		IEnumerable<Component> Below(bool includeInactive)
@@ -304,9 +300,8 @@ namespace UnityEngine
 			}
 			foreach (var child in transform.children.ToArray()) child.gameObject.Teardown();
 			foreach (var c in components.ToArray()) c.Teardown();
-			transform.Detach();
-			SceneManager.Move(this, 0);
-			destroyed = true;
+			if (transform.parent is null || !transform.parent.gameObject.tearing) transform.Detach();
+			destroyed = Engine.dirty = true;
 		}
 
 		// Built-in primitive meshes are shared assets: every primitive of a type uses the same Mesh.
@@ -332,13 +327,15 @@ namespace UnityEngine
 	{
 		public GameObject gameObject { get; internal set; }
 		public Transform transform => gameObject.transform;
+
 		public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 		public bool CompareTag(string tag) => gameObject.tag == tag;
 		public T GetComponent<T>() => gameObject.GetComponent<T>();
-		public Component GetComponent(Type type) => gameObject.GetComponent(type);
 		public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+
 		public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
 		public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
+
 		public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
 		public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
@@ -370,7 +367,7 @@ namespace UnityEngine
 			if (awoken) OnTeardown();
 			if (this is MonoBehaviour m) Engine.StopCoroutines(m);
 			gameObject.components.Remove(this);
-			destroyed = true;
+			destroyed = Engine.dirty = true;
 		}
 	}
 
@@ -411,13 +408,11 @@ namespace UnityEngine
 			return Engine.Start(this, routine);
 		}
 		public void StopCoroutine(Coroutine routine) => routine?.Stop();
-		public void StopAllCoroutines() => Engine.StopCoroutines(this);
 	}
 
 	public static partial class Debug
 	{
 		public static void Log(object message) => Console.WriteLine("[Info   : Unity Log] " + message);
-		public static void LogWarning(object message) => Console.WriteLine("[Warning: Unity Log] " + message);
 		public static void LogError(object message) => Console.WriteLine("[Error  : Unity Log] " + message);
 		public static void LogException(Exception exception) => Console.WriteLine("[Error  : Unity Log] " + exception);
 	}
