@@ -94,7 +94,7 @@ public partial class EntranceTeleport : NetworkBehaviour
 
 	public void TeleportPlayer()
 	{
-		if (exitScript == null || exitPoint == null) gotExitPoint = FindExitPoint();
+		if (!gotExitPoint || exitScript == null || exitPoint == null) gotExitPoint = FindExitPoint();
 		if (!gotExitPoint)
 		{
 			HUDManager.Instance?.DisplayTip("???", "The entrance appears to be blocked.");
