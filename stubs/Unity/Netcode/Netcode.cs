@@ -18,9 +18,9 @@ namespace Unity.Netcode
 		public bool IsListening { get; private set; }
 		public ulong LocalClientId { get; private set; }
 		public CustomMessagingManager CustomMessagingManager { get; private set; }
-		private float listenStart;
+		private double listenStart;
 
-		public NetworkTime ServerTime => new NetworkTime(IsListening ? Time.unscaledTime - listenStart : 0);
+		public NetworkTime ServerTime => new NetworkTime(IsListening ? Time.timeAsDouble - listenStart : 0);
 
 		private void Awake()
 		{
@@ -44,7 +44,7 @@ namespace Unity.Netcode
 			if (Singleton == null) Singleton = this;
 			IsServer = IsHost = IsClient = IsListening = true;
 			LocalClientId = ServerClientId;
-			listenStart = Time.unscaledTime;
+			listenStart = Time.timeAsDouble;
 			CustomMessagingManager = new CustomMessagingManager();
 			return true;
 		}
