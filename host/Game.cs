@@ -50,10 +50,8 @@ public sealed class Game
 
 	static void LoadPlugin<T>(GameObject manager) where T : BaseUnityPlugin
 	{
-		var metadata = typeof(T).GetCustomAttribute<BepInPlugin>();
-		var info = new PluginInfo { Metadata = metadata, Location = typeof(T).Assembly.Location };
-		Chainloader.PluginInfos[metadata.GUID] = info;
-		info.Instance = manager.AddComponent<T>();
+		var plugin = manager.AddComponent<T>();
+		plugin.Info.Instance = plugin;
 	}
 
 	void StartGame()
@@ -76,7 +74,6 @@ public sealed class Game
 		Round.shipLandingPosition = Child(roundObject, "ShipLandingPosition", new Vector3(0f, 0f, 0f)).transform;
 		Round.elevatorTransform = Child(roundObject, "Elevator", new Vector3(0f, 0f, 0f)).transform;
 		Round.outsideDoorPosition = Child(roundObject, "OutsideDoor", new Vector3(-3f, 0f, 0f)).transform;
-		Round.occlusionCuller = roundObject.AddComponent<OcclusionCuller>();
 		Rounds = roundObject.AddComponent<RoundManager>();
 		Rounds.scrapValueMultiplier = .4f;
 		Hud = roundObject.AddComponent<HUDManager>();
@@ -119,12 +116,19 @@ public sealed class Game
 	}
 
 	static readonly List<Item> nativeScrap = new();
+	static GameObject storage;
 
+	/// <summary>Prefabs sit under an inactive root, so they don't run while their copies do.</summary>
 	static GameObject Prefab(string name)
 	{
+		if (storage == null)
+		{
+			storage = new GameObject("Prefabs");
+			storage.SetActive(false);
+			Object.DontDestroyOnLoad(storage);
+		}
 		var prefab = new GameObject(name);
-		prefab.SetActive(false);
-		Object.DontDestroyOnLoad(prefab);
+		prefab.transform.SetParent(storage.transform, false);
 		prefab.AddComponent<NetworkObject>();
 		return prefab;
 	}
@@ -153,6 +157,7 @@ public sealed class Game
 		item.spawnPrefab = prefab;
 		prefab.AddComponent<AudioSource>();
 		prefab.AddComponent<PhysicsProp>().itemProperties = item;
+		Child(prefab, "ScanNode", Vector3.zero).AddComponent<ScanNodeProperties>().headerText = name;
 		nativeScrap.Add(item);
 		return prefab;
 	}
@@ -227,7 +232,6 @@ public sealed class Game
 			spawn.spawnableItems = group;
 		}
 		Rounds.dungeonGenerator = dungeon.AddComponent<RuntimeDungeon>();
-		Rounds.dungeonGenerator.Generator.Tiles.Add(tile);
 	}
 
 	static void Visual(GameObject target, string material, Vector3 size)
@@ -272,13 +276,15 @@ public sealed class Game
 		FillScene(Level);
 		SceneManager.RaiseLoaded(Level, LoadSceneMode.Additive);
 		Rounds.dungeonGenerator.Generate();
+		var tile = Rounds.dungeonGenerator.transform.Find("Tile_Hallway").gameObject;
+		Object.Instantiate(tile, tile.transform.position, tile.transform.rotation, Rounds.dungeonGenerator.Generator.CurrentDungeon.transform).SetActive(true);
 		Rounds.FinishGeneratingLevel();
 		Rounds.SpawnSyncedProps();
 		Rounds.SetExitIDs(Round.shipLandingPosition.position);
 		Rounds.BakeDunGenNavMesh();
 		Rounds.SpawnScrapInLevel();
 		Round.shipHasLanded = true;
-		Engine.Run(2.5f);
+		Engine.Run(12f);
 	}
 
 	/// <summary>Holds interact on portal N (0-2 outside, 3-5 inside) with the local player, as InteractTrigger does.</summary>
@@ -311,9 +317,10 @@ public sealed class Game
 
 	void Scan()
 	{
-		Hud.PingScan_performed();
-		foreach (var node in Hud.nodesOnScreen) Output.WriteLine("Scanned " + node.headerText + (string.IsNullOrEmpty(node.subText) ? "" : " / " + node.subText));
-		if (Hud.nodesOnScreen.Count == 0) Output.WriteLine("Scanned nothing");
+		Hud.playerPingingScan = .3f;
+		Engine.Run(.3f);
+		foreach (var node in Hud.scanNodes) Output.WriteLine("Scanned " + node.headerText + (string.IsNullOrEmpty(node.subText) ? "" : " / " + node.subText));
+		if (Hud.scanNodes.Count == 0) Output.WriteLine("Scanned nothing");
 	}
 
 	/// <summary>Takes off: the moon's scene unloads.</summary>
