@@ -106,6 +106,8 @@ public class LandingTests(HostFixture host)
 	[Fact]
 	public void CustomScrapSpawnsInItsScaledRangeGetsItsRangeBackAndSyncsClampedValues()
 	{
+		host.Left();
+		int mark = host.Mark;
 		host.Landed(4242);
 		var entry = CircusScrap.Entries[0];
 		int min = entry.Item.minValue, max = entry.Item.maxValue;
@@ -116,8 +118,7 @@ public class LandingTests(HostFixture host)
 		var prop = spawned[0];
 		host.Game.Rounds.SyncScrapValuesClientRpc(new[] { new Unity.Netcode.NetworkObjectReference(prop.GetComponent<Unity.Netcode.NetworkObject>()) }, new[] { 100000 });
 		Assert.Equal(CircusScrap.Find(prop.itemProperties).Definition.Max, prop.scrapValue);
-		int rewards = new MazeStack(4242).Hazards.Count(h => h.Reward != null);
-		Assert.Equal(rewards, Regex.Matches(host.Log, "CIRCUS_PARKOUR_REWARD id=").Count - Regex.Matches(host.Log, "CIRCUS_PARKOUR_REWARD id=").Count + rewards);
+		Assert.Equal(new MazeStack(4242).Hazards.Count(h => h.Reward != null), Regex.Matches(host.Since(mark), "CIRCUS_PARKOUR_REWARD id=").Count);
 	}
 
 	[Fact]

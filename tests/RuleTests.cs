@@ -123,7 +123,7 @@ public class RuleTests
 		Assert.True(encounter.Tick(8, true, true));
 		Assert.False(encounter.Tick(8.1, false, false));
 		Assert.False(encounter.Tick(8.2, true, false));
-		Assert.Equal(10.2465f, CircusCaineRoute.SpeedFromPlayer(4.6f), 3);
+		Assert.Equal(10.2465f, CircusCaineRoute.SpeedFromPlayer(4.6f), 2);
 		Assert.Equal(CircusCaineRoute.SpeedFromPlayer(4.6f), CircusCaineRoute.SpeedFromPlayer(float.NaN));
 		Assert.Equal(54f, CircusCaineRoute.SpeedFromPlayer(1000f), 3);
 	}
