@@ -22,6 +22,7 @@ internal static class CircusMobBridge
     /// Navmesh area index given to every avoidance volume built below.
     /// </summary>
     private const int ExcludedArea = 31;
+    private static Transform registered;
     private static Type Api => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "JackSkellington")?.GetType("JackSkellington.WorldBridge");
 
     internal static string Status => Api?.GetProperty("Status", BindingFlags.Public | BindingFlags.Static)?.GetValue(null)?.ToString() ?? "Jack Skellington mod not installed";
@@ -128,6 +129,7 @@ internal static class CircusMobBridge
             // The method is called by reflection, so the argument order and types must match
             // Register exactly. Any mismatch ends up in the catch below.
             api.GetMethod("Register").Invoke(null, new object[] { "77 Circus Labyrinth", CircusPlugin.Layout.Seed, CircusPlugin.MazeRoot.transform, spawns.ToArray(), CircusPlugin.Arrivals[3], CircusPlugin.Arrivals.Skip(3).ToArray(), (Func<Vector3, bool>)(p => SafeGround(p)), (Func<Vector3, bool>)(p => SafeGround(p, true)), (Func<PlayerControllerB, bool>)CircusSlides.IsRiding, int.MaxValue });
+            registered = CircusPlugin.MazeRoot.transform;
             CircusPlugin.Log.LogInfo("CIRCUS_MOB_BRIDGE " + Status);
         }
         catch (Exception e) { CircusPlugin.Log.LogError("CIRCUS_MOB_BRIDGE_FAILED " + e); }
@@ -135,8 +137,10 @@ internal static class CircusMobBridge
 
     internal static void EndVisit()
     {
-        // Unregisters by the same maze transform that was passed to Register.
-        if (CircusPlugin.MazeRoot != null) Api?.GetMethod("Unregister")?.Invoke(null, new object[] { CircusPlugin.MazeRoot.transform });
+        // Unregisters by the same maze transform that was passed to Register, kept since then:
+        // once the scene has unloaded, the maze root is already destroyed.
+        if ((object)registered != null) Api?.GetMethod("Unregister")?.Invoke(null, new object[] { registered });
+        registered = null;
     }
 }
 
