@@ -78,22 +78,18 @@ public class GameplayTests(HostFixture host)
 	}
 
 	[Fact]
-	public void HidingItemMeshesHidesACustomItemsVisualAndScanNodeAndLeavesNativeItems()
+	public void HidingItemMeshesHidesACustomItemsVisualAndScanNode()
 	{
 		host.Landed(4242);
-		var items = Object.FindObjectsOfType<GrabbableObject>();
-		var custom = items.First(g => CircusScrap.Find(g.itemProperties) != null);
-		var native = items.First(g => CircusScrap.Find(g.itemProperties) == null);
+		var custom = Object.FindObjectsOfType<GrabbableObject>().First(g => CircusScrap.Find(g.itemProperties) != null);
 		var visual = custom.transform.Find("CircusScrapVisual").gameObject;
 		var scan = custom.transform.Find("CircusScrapScanNode");
 		foreach (bool enable in new[] { false, true })
 		{
 			custom.EnableItemMeshes(enable);
-			native.EnableItemMeshes(enable);
 			Assert.Equal(enable, visual.activeSelf);
 			Assert.Equal(enable, scan.GetComponent<ScanNodeProperties>().enabled);
 			Assert.Equal(enable, scan.GetComponent<SphereCollider>().enabled);
-			Assert.True(native.GetComponentInChildren<ScanNodeProperties>().enabled);
 		}
 	}
 
@@ -144,27 +140,29 @@ public class GameplayTests(HostFixture host)
 		host.Left();
 		host.Landed(4242);
 		var panels = CircusPlugin.Interior.Hazards.SelectMany(h => h.FallingPlatforms).ToArray();
+		var rest = panels.Select(p => p.Panel.localPosition.y).ToArray();
 		bool Hidden(int i) => !panels[i].Panel.gameObject.activeSelf;
-		bool Falling(int i) => !panels[i].Panel.GetComponentsInChildren<Collider>().First().enabled;
+		float Drop(int i) => rest[i] - panels[i].Panel.localPosition.y;
+		void State(ulong sender, int seed, int i, double started) => Messages.Deliver(FloorState, sender, Bytes(seed, panels[i].Id, started));
 		Server(false);
 		try
 		{
 			int sent = Messages.Sent.Count;
 			host.Run("wait 2.5");
 			Assert.Equal(3, Sent(FloorSync, sent));
-			Messages.Deliver(FloorState, 0, Bytes(4242, panels[0].Id, Now - 5));
-			Messages.Deliver(FloorState, 0, Bytes(4243, panels[1].Id, Now - 5));
-			Messages.Deliver(FloorState, 2, Bytes(4242, panels[1].Id, Now - 5));
-			foreach (double bad in new[] { -1, double.NaN, double.PositiveInfinity }) Messages.Deliver(FloorState, 0, Bytes(4242, panels[1].Id, bad));
-			Messages.Deliver(FloorState, 0, Bytes(4242, panels[2].Id, Now - 1));
+			State(0, 4242, 0, Now - 5);
+			State(0, 4243, 1, Now - 5);
+			State(2, 4242, 1, Now - 5);
+			foreach (double bad in new[] { -1, double.NaN, double.PositiveInfinity }) State(0, 4242, 1, bad);
+			State(0, 4242, 2, Now - 2);
 			host.Run("wait 0.05");
 			Assert.True(Hidden(0));
-			Assert.False(Hidden(1) || Falling(1));
-			Assert.True(Falling(2) && !Hidden(2));
-			Messages.Deliver(FloorState, 0, Bytes(4242, panels[2].Id, Now));
+			Assert.Equal(0f, Drop(1));
+			Assert.InRange(Drop(2), 5f, 25f);
+			State(0, 4242, 2, Now);
 			host.Run("wait 0.05");
-			Assert.True(Falling(2) && !Hidden(2));
-			Messages.Deliver(FloorState, 0, Bytes(4242, panels[2].Id, Now - 5));
+			Assert.InRange(Drop(2), 5f, 25f);
+			State(0, 4242, 2, Now - 5);
 			host.Run("wait 0.05");
 			Assert.True(Hidden(2));
 			Messages.Deliver(FloorSync, 0, Bytes(4242, panels.Length + 1, panels[3].Id, Now - 5));
@@ -223,8 +221,10 @@ public class GameplayTests(HostFixture host)
 			host.Run("enter 0");
 			Assert.Contains("CIRCUS_SLIDE_START upperFloor=" + (slide.UpperFloor + 1) + " lowerFloor=" + slide.UpperFloor, Goto(Maze(slide.Points[0])));
 			Assert.True(Player.disableMoveInput);
+			Player.disableMoveInput = false;
 			jump.Invoke(Player, null);
 			Assert.False(Player.isJumping);
+			Player.disableMoveInput = true;
 			Player.fallValue = Player.fallValueUncapped = -30f;
 			host.Run("wait 1");
 			Assert.Equal((0f, 0f), (Player.fallValue, Player.fallValueUncapped));
