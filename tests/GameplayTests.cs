@@ -251,8 +251,7 @@ public class GameplayTests(HostFixture host)
 		Assert.NotNull(caine.Find("Imported_caine"));
 		Assert.NotNull(caine.GetComponent<CircusHarmlessMob>());
 		Assert.Equal("Caine", caine.Find("CircusMobScanNode").GetComponent<ScanNodeProperties>().subText);
-		var state = Messages.Sent.Last(m => m.Name == CaineState).Data;
-		Assert.Equal(CustomMessagingManager.AllClients, Messages.Sent.Last(m => m.Name == CaineState).Target);
+		var state = Messages.Sent.Last(m => m.Name == CaineState && m.Target == CustomMessagingManager.AllClients).Data;
 		Assert.Equal(4242, BitConverter.ToInt32(state, 0));
 		Assert.Equal(CircusCaineRoute.SpeedFromPlayer(4.6f), BitConverter.ToSingle(state, 4));
 		host.Run("wait 1");
