@@ -110,7 +110,7 @@ public class GameplayTests(HostFixture host)
 			var state = Messages.Sent.Skip(sent).Single(m => m.Name == FloorState);
 			Assert.Equal(CustomMessagingManager.AllClients, state.Target);
 			Assert.Equal(Bytes(4242, bridge.Id), state.Data.Take(8).ToArray());
-			Assert.Equal(Now, BitConverter.ToDouble(state.Data, 8), 1);
+			Assert.Equal(Now, BitConverter.ToDouble(state.Data, 8));
 			host.Run("wait 0.8");
 			Assert.InRange((bridge.Panel.localPosition - rest).magnitude, 0f, .03f);
 			Assert.All(bridge.Panel.GetComponentsInChildren<Collider>(), c => Assert.True(c.enabled));
