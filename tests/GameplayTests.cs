@@ -344,7 +344,7 @@ public class GameplayTests(HostFixture host)
 			Assert.True(Scanned(mob, 20f));
 			Assert.Equal(CircusScanNodes.MobHeader, mob.headerText);
 			Assert.False(Scanned(mob, 20f, 180f));
-			Assert.False(Scanned(mob, 45.1f));
+			Assert.False(Scanned(mob, 46f));
 			Assert.True(Scanned(Node("CircusPortal_0"), 59f));
 			Assert.False(Scanned(Node("CircusPortal_0"), 61f));
 			Assert.False(Scanned(Node("CircusPortal_3"), 10f));

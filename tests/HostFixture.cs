@@ -13,6 +13,7 @@ public sealed class HostFixture
 	public readonly string Root = Path.Combine(Path.GetTempPath(), "circus-tests-" + Guid.NewGuid().ToString("N"));
 	readonly StringWriter log = new();
 	public int Seed { get; private set; } = -1;
+	string landing;
 
 	public HostFixture()
 	{
@@ -26,13 +27,15 @@ public sealed class HostFixture
 	public int Mark => log.GetStringBuilder().Length;
 	public string Since(int mark) => log.ToString().Substring(mark);
 
-	/// <summary>Lands on SEED, taking off first from another seed's visit.</summary>
-	public void Landed(int seed)
+	/// <summary>Lands on SEED, taking off first from another seed's visit; returns the log of the landing that put it there.</summary>
+	public string Landed(int seed)
 	{
-		if (Seed == seed) return;
-		if (Seed >= 0) Game.Leave();
+		if (Seed == seed) return landing;
+		Left();
+		int mark = Mark;
 		Game.Land(seed);
 		Seed = seed;
+		return landing = Since(mark);
 	}
 
 	public void Left()

@@ -14,10 +14,7 @@ public class LandingTests(HostFixture host)
 	[Fact]
 	public void LandingBuildsTheExteriorOnTheScenesLoadAndHidesTheOriginals()
 	{
-		host.Left();
-		int mark = host.Mark;
-		host.Landed(4242);
-		string log = host.Since(mark);
+		string log = host.Landed(4242);
 		Assert.Contains("CIRCUS_EXTERIOR_DETAIL mountains=", log);
 		Assert.Contains("CIRCUS_SCENERY booths=", log);
 		Assert.True(File.Exists(Path.Combine(host.Root, "plugins", "CircusLabyrinth-scene.txt")));
@@ -32,10 +29,7 @@ public class LandingTests(HostFixture host)
 	[Fact]
 	public void GenerationIsWatchedUntilTheLandingCompletesAndIsAligned()
 	{
-		host.Left();
-		int mark = host.Mark;
-		host.Landed(4242);
-		string log = host.Since(mark);
+		string log = host.Landed(4242);
 		Assert.Contains("CIRCUS_GENERATION_BEGIN seed=4242", log);
 		Assert.Contains("CIRCUS_GENERATION_STATUS Complete; retries=0.", log);
 		Assert.Contains("CIRCUS_LANDING_COMPLETE seed=4242", log);
@@ -45,10 +39,7 @@ public class LandingTests(HostFixture host)
 	[Fact]
 	public void TheMazeIsTheStackForTheSeedAndTheSameSeedGivesTheSameHash()
 	{
-		host.Left();
-		int mark = host.Mark;
-		host.Landed(4242);
-		string first = host.Since(mark);
+		string first = host.Landed(4242);
 		var stack = new MazeStack(4242);
 		Assert.Contains("CIRCUS_STACK floors=" + stack.Count, first);
 		Assert.Contains("CIRCUS_FLOOR_CHALLENGES floor=1 parkour=", first);
@@ -57,14 +48,8 @@ public class LandingTests(HostFixture host)
 		Assert.NotEmpty(GameObject.FindGameObjectsWithTag("AINode"));
 		Assert.Contains(Object.FindObjectsOfType<RandomScrapSpawn>(), s => s.name.StartsWith("CircusScrap_"));
 		Assert.Equal(stack.Hazards.Count, CircusPlugin.Interior.Hazards.Count);
-		host.Left();
-		mark = host.Mark;
-		host.Landed(5151);
-		Assert.DoesNotContain("hash=" + hash + ";", host.Since(mark));
-		host.Left();
-		mark = host.Mark;
-		host.Landed(4242);
-		Assert.Contains("hash=" + hash + ";", host.Since(mark));
+		Assert.DoesNotContain("hash=" + hash + ";", host.Landed(5151));
+		Assert.Contains("hash=" + hash + ";", host.Landed(4242));
 	}
 
 	[Fact]
@@ -106,9 +91,7 @@ public class LandingTests(HostFixture host)
 	[Fact]
 	public void CustomScrapSpawnsInItsScaledRangeGetsItsRangeBackAndSyncsClampedValues()
 	{
-		host.Left();
-		int mark = host.Mark;
-		host.Landed(4242);
+		string log = host.Landed(4242);
 		var entry = CircusScrap.Entries[0];
 		int min = entry.Item.minValue, max = entry.Item.maxValue;
 		Assert.Equal((entry.Definition.Min, entry.Definition.Max + 1), (min, max));
@@ -118,7 +101,7 @@ public class LandingTests(HostFixture host)
 		var prop = spawned[0];
 		host.Game.Rounds.SyncScrapValuesClientRpc(new[] { new Unity.Netcode.NetworkObjectReference(prop.GetComponent<Unity.Netcode.NetworkObject>()) }, new[] { 100000 });
 		Assert.Equal(CircusScrap.Find(prop.itemProperties).Definition.Max, prop.scrapValue);
-		Assert.Equal(new MazeStack(4242).Hazards.Count(h => h.Reward != null), Regex.Matches(host.Since(mark), "CIRCUS_PARKOUR_REWARD id=").Count);
+		Assert.Equal(new MazeStack(4242).Hazards.Count(h => h.Reward != null), Regex.Matches(log, "CIRCUS_PARKOUR_REWARD id=").Count);
 	}
 
 	[Fact]
