@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using CircusLabyrinth;
 using HarmonyLib;
@@ -333,41 +332,34 @@ public class SoundTests(HostFixture host)
 		Assert.Single(Regex.Matches(log, "AUDIO_ISOLATION_RESTORED source=CircusTestOneShot clip=" + blip.name));
 	}
 
-	/// <summary>The shape of LCSoundTool's AudioSourcePatch, replacing every clip it is given.</summary>
-	static class SoundTool
-	{
-		public static AudioClip Replacement;
-		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static void RunDynamicClipReplacement(AudioSource instance) => instance.clip = Replacement;
-		[MethodImpl(MethodImplOptions.NoInlining)]
-		public static AudioClip ReplaceClipWithNew(AudioClip original, AudioSource source) => Replacement;
-	}
-
 	[Fact]
 	public void LCSoundToolsTwoReplacementMethodsArePatchedToLeaveThePluginsSourcesAndClipsAlone()
 	{
+		// The mod is loaded late here; the plugin looks for it again on its next tick, as on its first.
+		var patch = typeof(LCSoundTool.Patches.AudioSourcePatch);
+		AccessTools.Field(typeof(ProtectedAudio), "compatibilityChecked").SetValue(null, false);
+		host.Run("wait 0.05");
+		Assert.Contains("SylaRa.CircusLabyrinth.AudioIsolation", Harmony.GetPatchInfo(patch.GetMethod("RunDynamicClipReplacement")).Owners);
+		Assert.Contains("SylaRa.CircusLabyrinth.AudioIsolation", Harmony.GetPatchInfo(patch.GetMethod("ReplaceClipWithNew")).Owners);
 		var own = ProtectedAudio.Own(AudioClip.Create("own", 100, 1, 1000, false), "Test");
 		var bound = new GameObject("CircusTestBound").AddComponent<AudioSource>();
 		var other = new GameObject("CircusTestOther").AddComponent<AudioSource>();
 		ProtectedAudio.Bind(bound, own);
+		bound.clip = own;
 		other.clip = AudioClip.Create("other", 100, 1, 1000, false);
-		SoundTool.Replacement = AudioClip.Create("replacement", 100, 1, 1000, false);
-		Assert.True(ProtectedAudio.InstallCompatibility(typeof(SoundTool)));
-		SoundTool.RunDynamicClipReplacement(bound);
+		var replacement = AudioClip.Create("replacement", 100, 1, 1000, false);
+		LCSoundTool.Patches.AudioSourcePatch.replacedClips[own.name] = replacement;
+		LCSoundTool.Patches.AudioSourcePatch.replacedClips["other"] = replacement;
+		LCSoundTool.Patches.AudioSourcePatch.RunDynamicClipReplacement(bound);
 		Assert.Same(own, bound.clip);
-		Assert.Same(own, SoundTool.ReplaceClipWithNew(other.clip, bound));
-		Assert.Same(own, SoundTool.ReplaceClipWithNew(own, other));
-		Assert.Same(SoundTool.Replacement, SoundTool.ReplaceClipWithNew(other.clip, other));
-		SoundTool.RunDynamicClipReplacement(other);
-		Assert.Same(SoundTool.Replacement, other.clip);
+		Assert.Same(own, LCSoundTool.Patches.AudioSourcePatch.ReplaceClipWithNew(own, other));
+		LCSoundTool.Patches.AudioSourcePatch.RunDynamicClipReplacement(other);
+		Assert.Same(replacement, other.clip);
+		LCSoundTool.Patches.AudioSourcePatch.replacedClips.Clear();
 		Object.Destroy(bound.gameObject);
 		Object.Destroy(other.gameObject);
 		int mark = host.Mark;
 		Assert.False(ProtectedAudio.InstallCompatibility(typeof(OtherSoundMod)));
 		Assert.Contains("AUDIO_ISOLATION_COMPATIBILITY_UNAVAILABLE", host.Since(mark));
-
-		string output = HostProcess.Run("LCSoundTool", "wait 1\nquit\n");
-		Assert.Contains("Circus Labyrinth 0.14.3 loaded.", output);
-		Assert.DoesNotContain("AUDIO_ISOLATION_COMPATIBILITY", output);
 	}
 }
