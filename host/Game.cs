@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
-using BepInEx.Bootstrap;
 using CircusLabyrinth;
 using DunGen;
 using GameNetcodeStuff;
@@ -284,6 +283,7 @@ public sealed class Game
 		Rounds.BakeDunGenNavMesh();
 		Rounds.SpawnScrapInLevel();
 		Round.shipHasLanded = true;
+		// Frames until the game's scrap value sync, 11 s after the scrap spawned.
 		Engine.Run(12f);
 	}
 
