@@ -241,24 +241,37 @@ public sealed class Game
 		cube.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = material + " (Instance)" };
 	}
 
-	/// <summary>Runs one typed command; false ends the session.</summary>
+	/// <summary>The typed commands and their arguments.</summary>
+	public static readonly string[] Commands = { "land SEED", "enter N", "exit N", "goto X Y Z [YAW]", "key F8|F9", "wait SECONDS", "scan", "leave", "quit" };
+
+	/// <summary>Runs one typed command; false ends the session. A missing or malformed argument prints the command's usage.</summary>
 	public bool Execute(string line)
 	{
 		var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 		if (words.Length == 0) return true;
-		float Number(int index) => float.Parse(words[index], System.Globalization.CultureInfo.InvariantCulture);
-		switch (words[0].ToLowerInvariant())
+		string command = words[0].ToLowerInvariant();
+		string Word(int index) => index < words.Length ? words[index] : throw new FormatException();
+		float Number(int index) => float.Parse(Word(index), System.Globalization.CultureInfo.InvariantCulture);
+		int Whole(int index) => int.Parse(Word(index));
+		try
 		{
-			case "land": Land(int.Parse(words[1])); break;
-			case "enter": Portal(int.Parse(words[1])); break;
-			case "exit": Portal(int.Parse(words[1]) + 3); break;
-			case "goto": Goto(new Vector3(Number(1), Number(2), Number(3)), words.Length > 4 ? Number(4) : (float?)null); break;
-			case "key": Input.Press(words[1].ToUpperInvariant() == "F8" ? KeyCode.F8 : KeyCode.F9); Engine.Frame(); break;
-			case "wait": Engine.Run(Number(1)); break;
-			case "scan": Scan(); break;
-			case "leave": Leave(); break;
-			case "quit": Quit(); return false;
-			default: Output.WriteLine("Unknown command: " + words[0]); break;
+			switch (command)
+			{
+				case "land": Land(Whole(1)); break;
+				case "enter": Portal(Whole(1)); break;
+				case "exit": Portal(Whole(1) + 3); break;
+				case "goto": Goto(new Vector3(Number(1), Number(2), Number(3)), words.Length > 4 ? Number(4) : (float?)null); break;
+				case "key": Input.Press(Word(1).ToUpperInvariant() == "F8" ? KeyCode.F8 : KeyCode.F9); Engine.Frame(); break;
+				case "wait": Engine.Run(Number(1)); break;
+				case "scan": Scan(); break;
+				case "leave": Leave(); break;
+				case "quit": Quit(); return false;
+				default: Output.WriteLine("Unknown command: " + words[0]); break;
+			}
+		}
+		catch (Exception e) when (e is FormatException or OverflowException)
+		{
+			Output.WriteLine("Usage: " + Commands.First(c => c.StartsWith(command + " ")));
 		}
 		return true;
 	}
@@ -283,6 +296,7 @@ public sealed class Game
 		Rounds.BakeDunGenNavMesh();
 		Rounds.SpawnScrapInLevel();
 		Round.shipHasLanded = true;
+		Hud.SetClockVisible(true);
 		// Frames until the game's scrap value sync, 11 s after the scrap spawned.
 		Engine.Run(12f);
 	}

@@ -5,6 +5,6 @@ using System.IO;
 using CircusHost;
 
 var game = Game.Start(Path.Combine(Environment.CurrentDirectory, "BepInEx"), args, Console.Out);
-Console.WriteLine("Ready. Commands: land SEED, enter N, exit N, goto X Y Z [YAW], key F8|F9, wait SECONDS, scan, leave, quit.");
+Console.WriteLine("Ready. Commands: " + string.Join(", ", Game.Commands) + ".");
 string line;
 while ((line = Console.ReadLine()) != null && game.Execute(line)) { }

@@ -45,7 +45,7 @@ public static class CircusHedgeRustle
             // The source is clamped to within 2.4 of the wall's centre and pulled 1.225 toward the
             // listener's side, so it sounds inside the hedge nearest them.
             Vector3 sprayOrigin = hedgeFace + along * Mathf.Clamp(lateral, -2.4f, 2.4f)
-                - normal * (side * 1.225f);
+                + normal * (side * 1.225f);
             Vector3 direct = sprayOrigin - listener;
             direct.y = 0;
             if (direct.sqrMagnitude > MaxDistance * MaxDistance) return;

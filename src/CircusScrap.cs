@@ -190,7 +190,7 @@ internal static class CircusScrap {
             for (int i = 0; i < mesh.Indices.Length; i++) unityMesh.SetTriangles(mesh.Indices[i], i);
             unityMesh.RecalculateBounds();
             assets.Add(unityMesh);
-            var piece = new GameObject(unityMesh.name) { layer = 6 };
+            var piece = new GameObject(unityMesh.name) { layer = 6, tag = "DoNotSet" };
             piece.transform.SetParent(visual.transform, false);
             piece.AddComponent<MeshFilter>().sharedMesh = unityMesh;
             var renderer = piece.AddComponent<MeshRenderer>();

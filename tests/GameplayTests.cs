@@ -78,7 +78,7 @@ public class GameplayTests(HostFixture host)
 	}
 
 	[Fact]
-	public void HidingItemMeshesHidesACustomItemsVisualAndScanNode()
+	public void HidingItemMeshesHidesACustomItemsVisualAndScanNodeAndShowingDrawsItAgain()
 	{
 		host.Landed(4242);
 		var custom = Object.FindObjectsOfType<GrabbableObject>().First(g => CircusScrap.Find(g.itemProperties) != null);
@@ -91,6 +91,8 @@ public class GameplayTests(HostFixture host)
 			Assert.Equal(enable, scan.GetComponent<ScanNodeProperties>().enabled);
 			Assert.Equal(enable, scan.GetComponent<SphereCollider>().enabled);
 		}
+		Assert.NotEmpty(visual.GetComponentsInChildren<MeshRenderer>());
+		Assert.All(visual.GetComponentsInChildren<MeshRenderer>(), r => Assert.True(r.enabled));
 	}
 
 	[Fact]
@@ -366,12 +368,10 @@ public class GameplayTests(HostFixture host)
 		{
 			host.Run("enter 0");
 			Assert.Equal(0f, clock.targetAlpha);
-			host.Game.Hud.SetClockVisible(true);
-			Assert.Equal(0f, clock.targetAlpha);
 			host.Run("exit 0");
-			host.Game.Hud.SetClockVisible(true);
-			host.Run("wait 0.1");
 			Assert.Equal(1f, clock.targetAlpha);
+			do host.Run("key F8"); while (!Player.isInsideFactory);
+			Assert.Equal(0f, clock.targetAlpha);
 		}
 		finally
 		{

@@ -117,6 +117,13 @@ public class SoundTests(HostFixture host)
 		return stream.ToArray();
 	}
 
+	/// <summary>The source stands 1.225 from a hedge's centre line (cell walls lie 3.5 off the 7 m grid), on the listener's side.</summary>
+	static bool ListenersSide(float source, float listener)
+	{
+		float wall = System.MathF.Round((source - 3.5f) / 7f) * 7f + 3.5f;
+		return Mathf.Abs(Mathf.Abs(source - wall) - 1.225f) < .01f && (source - wall) * (listener - wall) > 0f;
+	}
+
 	[Fact]
 	public void InsideTheMazeLaughsAndHedgeRustlesComeOnScheduleNearThePlayerAndStopOutside()
 	{
@@ -141,6 +148,8 @@ public class SoundTests(HostFixture host)
 			{
 				rustles.Add(Time.time - entered);
 				Assert.InRange(new Vector2(near.x, near.z).magnitude, 0f, CircusHedgeRustle.MaxDistance);
+				Vector3 source = CircusPlugin.MazeRoot.transform.InverseTransformPoint(rustle.position), listener = CircusPlugin.MazeRoot.transform.InverseTransformPoint(Player.position);
+				Assert.True(ListenersSide(source.x, listener.x) || ListenersSide(source.z, listener.z), "the rustle sounds on the listener's side of its hedge");
 			}
 		}
 		Assert.InRange(laughs[0], 20f, 51f);

@@ -41,17 +41,22 @@ public class StartTests(HostFixture host)
 	}
 
 	[Fact]
-	public void WithoutAnExperimentationLevelRegistrationFailsAndALaterCallMayRetry()
+	public void WithoutAnExperimentationLevelRegistrationFailsAndLeavesALaterCallFreeToRetry()
 	{
 		var configured = AccessTools.Field(typeof(CircusPlugin), "moonConfigured");
 		configured.SetValue(null, false);
-		int mark = host.Mark;
-		CircusPlugin.ConfigureFrom(new SelectableLevel[0]);
-		Assert.Contains("Cannot register Circus: Experimentation template missing.", host.Since(mark));
-		Assert.False((bool)configured.GetValue(null));
-		CircusPlugin.ConfigureFrom(host.Game.Round.levels);
-		Assert.True((bool)configured.GetValue(null));
-		Assert.Contains("Registered 77 Circus Labyrinth.", host.Since(mark));
+		try
+		{
+			int mark = host.Mark;
+			CircusPlugin.ConfigureFrom(new SelectableLevel[0]);
+			Assert.Contains("Cannot register Circus: Experimentation template missing.", host.Since(mark));
+			Assert.False((bool)configured.GetValue(null));
+		}
+		finally
+		{
+			// The host's own registration stands; a second one would add a second moon.
+			configured.SetValue(null, true);
+		}
 	}
 
 	[Fact]

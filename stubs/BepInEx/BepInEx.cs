@@ -136,7 +136,6 @@ namespace BepInEx.Configuration
 		public string Section { get; }
 		public string Key { get; }
 		public ConfigDescription Description { get; }
-		public abstract Type SettingType { get; }
 
 		protected ConfigEntryBase(ConfigFile configFile, string section, string key, ConfigDescription description)
 		{
@@ -179,7 +178,6 @@ namespace BepInEx.Configuration
 	{
 		private T value;
 		public T DefaultValue { get; }
-		public override Type SettingType => typeof(T);
 
 		internal ConfigEntry(ConfigFile configFile, string section, string key, T defaultValue, ConfigDescription description) : base(configFile, section, key, description)
 		{
@@ -228,13 +226,11 @@ namespace BepInEx.Configuration
 	{
 		public string Description { get; }
 		public AcceptableValueBase AcceptableValues { get; }
-		public object[] Tags { get; }
 
 		public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
 		{
 			Description = description;
 			AcceptableValues = acceptableValues;
-			Tags = tags;
 		}
 	}
 

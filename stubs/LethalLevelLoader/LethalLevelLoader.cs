@@ -46,7 +46,6 @@ namespace LethalLevelLoader
 	public partial class ExtendedMod : ScriptableObject
 	{
 		public string ModName;
-		public string AuthorName;
 		public List<ExtendedLevel> ExtendedLevels = new List<ExtendedLevel>();
 		public List<ExtendedItem> ExtendedItems = new List<ExtendedItem>();
 
@@ -57,7 +56,6 @@ namespace LethalLevelLoader
 			var mod = CreateInstance<ExtendedMod>();
 			mod.name = modName;
 			mod.ModName = modName;
-			mod.AuthorName = authorName;
 			foreach (var content in extendedContents) mod.RegisterExtendedContent(content);
 			return mod;
 		}

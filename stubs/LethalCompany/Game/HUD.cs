@@ -10,7 +10,6 @@ public partial class HUDManager : NetworkBehaviour
 	public static HUDManager Instance { get; private set; }
 	public HUDElement Clock = new HUDElement();
 	public float playerPingingScan = -1f;
-	public int scannedScrapNum;
 	// Nodes the scanner currently sees, and the ones shown on screen since the last ping.
 	public readonly List<ScanNodeProperties> nodesOnScreen = new List<ScanNodeProperties>();
 	public readonly List<ScanNodeProperties> scanNodes = new List<ScanNodeProperties>();
@@ -54,13 +53,11 @@ public partial class HUDManager : NetworkBehaviour
 		// The game sphere-casts 80 m ahead of the camera for scan-node colliders; stand-in physics hits nothing,
 		// so only nodes handed to AttemptScanNode are seen.
 		nodesOnScreen.Clear();
-		scannedScrapNum = 0;
 	}
 
 	private void AttemptScanNode(ScanNodeProperties node, int i, PlayerControllerB playerScript)
 	{
 		if (!MeetsScanNodeRequirements(node, playerScript)) return;
-		if (node.nodeType == 2) scannedScrapNum++;
 		if (!nodesOnScreen.Contains(node)) nodesOnScreen.Add(node);
 		if (playerPingingScan >= 0f && !scanNodes.Contains(node)) scanNodes.Add(node);
 	}

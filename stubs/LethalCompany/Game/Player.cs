@@ -105,6 +105,7 @@ public partial class EntranceTeleport : NetworkBehaviour
 		player.isInElevator = false;
 		player.isInHangarShipRoom = false;
 		player.isInsideFactory = isEntranceToBuilding;
+		HUDManager.Instance?.SetClockVisible(!isEntranceToBuilding);
 	}
 
 	public void StartOpeningEntrance()

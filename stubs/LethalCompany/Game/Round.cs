@@ -129,7 +129,7 @@ public partial class RoundManager : NetworkBehaviour
 			values.Add(grabbable.scrapValue);
 			var network = spawned.GetComponent<NetworkObject>();
 			network.Spawn();
-			references.Add(network);
+			references.Add(new NetworkObjectReference(network));
 		}
 		StartCoroutine(WaitForScrapToSpawnToSync(references.ToArray(), values.ToArray()));
 	}

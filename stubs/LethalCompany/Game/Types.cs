@@ -85,12 +85,10 @@ public partial class PhysicsProp : GrabbableObject { }
 public class Battery
 {
 	public bool empty;
-	public float charge;
 
 	public Battery(bool isEmpty, float newCharge)
 	{
 		empty = isEmpty;
-		charge = newCharge;
 	}
 }
 

@@ -14,9 +14,7 @@ namespace Unity.Netcode
 		public NetworkConfig NetworkConfig = new NetworkConfig();
 		public bool IsServer { get; private set; }
 		public bool IsHost { get; private set; }
-		public bool IsClient { get; private set; }
 		public bool IsListening { get; private set; }
-		public ulong LocalClientId { get; private set; }
 		public CustomMessagingManager CustomMessagingManager { get; private set; }
 		private double listenStart;
 
@@ -42,8 +40,7 @@ namespace Unity.Netcode
 		{
 			if (IsListening) return false;
 			if (Singleton == null) Singleton = this;
-			IsServer = IsHost = IsClient = IsListening = true;
-			LocalClientId = ServerClientId;
+			IsServer = IsHost = IsListening = true;
 			listenStart = Time.timeAsDouble;
 			CustomMessagingManager = new CustomMessagingManager();
 			return true;
@@ -132,17 +129,11 @@ namespace Unity.Netcode
 			NetworkObjectId = networkObject.NetworkObjectId;
 		}
 
-		public NetworkObjectReference(GameObject gameObject) : this(gameObject == null ? null : gameObject.GetComponent<NetworkObject>())
-		{
-		}
-
 		public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
 		{
 			return NetworkObject.Spawned.TryGetValue(NetworkObjectId, out networkObject) && networkObject != null;
 		}
 
-		public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
-		public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
 	}
 
 	public partial class CustomMessagingManager
@@ -188,8 +179,6 @@ namespace Unity.Netcode
 			handle = new Handle { Buffer = new byte[size], MaxCapacity = maxSize < size ? size : maxSize };
 		}
 
-		public int Length => handle.Position;
-
 		public void WriteValueSafe<T>(in T value) where T : unmanaged
 		{
 			T copy = value;
@@ -223,9 +212,6 @@ namespace Unity.Netcode
 		{
 			handle = new Handle { Buffer = buffer.AsSpan(offset, length < 0 ? buffer.Length - offset : length).ToArray() };
 		}
-
-		public int Length => handle.Buffer.Length;
-		public int Position => handle.Position;
 
 		public void ReadValueSafe<T>(out T value) where T : unmanaged
 		{

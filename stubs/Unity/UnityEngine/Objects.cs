@@ -312,13 +312,8 @@ namespace UnityEngine
 			var go = new GameObject(type.ToString());
 			go.AddComponent<MeshFilter>().sharedMesh = mesh;
 			go.AddComponent<MeshRenderer>();
-			switch (type)
-			{
-				case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-				case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-				case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
-				default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
-			}
+			if (type == PrimitiveType.Cube) go.AddComponent<BoxCollider>();
+			else go.AddComponent<CapsuleCollider>();
 			return go;
 		}
 	}

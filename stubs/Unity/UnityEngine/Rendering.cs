@@ -70,11 +70,9 @@ namespace UnityEngine.Rendering.HighDefinition
 	public partial class HDAdditionalLightData : Behaviour
 	{
 		public float intensity { get; private set; }
-		public LightUnit lightUnit { get; private set; }
 		public void SetIntensity(float intensity, LightUnit unit)
 		{
 			this.intensity = intensity;
-			lightUnit = unit;
 		}
 	}
 
