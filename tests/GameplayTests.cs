@@ -370,7 +370,8 @@ public class GameplayTests(HostFixture host)
 			Assert.Equal(0f, clock.targetAlpha);
 			host.Run("exit 0");
 			Assert.Equal(1f, clock.targetAlpha);
-			do host.Run("key F8"); while (!Player.isInsideFactory);
+			for (int k = 0; k < 6 && !Player.isInsideFactory; k++) host.Run("key F8");
+			Assert.True(Player.isInsideFactory);
 			Assert.Equal(0f, clock.targetAlpha);
 		}
 		finally
