@@ -133,7 +133,6 @@ namespace Unity.Netcode
 		{
 			return NetworkObject.Spawned.TryGetValue(NetworkObjectId, out networkObject) && networkObject != null;
 		}
-
 	}
 
 	public partial class CustomMessagingManager
