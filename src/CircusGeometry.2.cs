@@ -210,9 +210,9 @@ namespace CircusLabyrinth
             Box("LanternTop",position+Vector3.up*4.95f,new Vector3(.65f,.15f,.65f),"black",false);
             for(int i=0;i<4;i++)
             {
-                // The four corner posts sit at 45°, 135° and so on, 0.29 m out, so they frame the
-                // 0.46 m lantern box at its corners.
-                float a=i*Mathf.PI/2+Mathf.PI/4;Vector3 off=new Vector3(Mathf.Cos(a)*.29f,0,Mathf.Sin(a)*.29f);
+                // The four corner posts sit at 45°, 135° and so on, 0.41 m out (0.29 m on each axis),
+                // so they frame the 0.46 m lantern box at its corners.
+                float a=i*Mathf.PI/2+Mathf.PI/4;Vector3 off=new Vector3(Mathf.Cos(a)*.41f,0,Mathf.Sin(a)*.41f);
                 Rod(position+off+Vector3.up*4.2f,position+off+Vector3.up*4.9f,.04f,"black");
             }
             if(fullLight)

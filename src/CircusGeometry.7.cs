@@ -290,6 +290,9 @@ public sealed partial class CircusGeometry
             Triangle(position + new Vector3(Mathf.Cos(a), .008f, Mathf.Sin(a)) * ParkourRadius,
                 position + new Vector3(Mathf.Cos(b), .008f, Mathf.Sin(b)) * ParkourRadius,
                 position + new Vector3(Mathf.Cos(a) * .83f, .008f, Mathf.Sin(a) * .83f) * ParkourRadius, "cream");
+            Triangle(position + new Vector3(Mathf.Cos(b), .008f, Mathf.Sin(b)) * ParkourRadius,
+                position + new Vector3(Mathf.Cos(b) * .83f, .008f, Mathf.Sin(b) * .83f) * ParkourRadius,
+                position + new Vector3(Mathf.Cos(a) * .83f, .008f, Mathf.Sin(a) * .83f) * ParkourRadius, "cream");
         }
     }
 

@@ -99,10 +99,10 @@ internal static class CircusMobBridge
         if (owner == 2 || !connectors && owner != 0 || stack.IsHazardCell(floor, cell)) return false;
         // Connector cells may sit up to 0.65 off the floor plane, to allow for steps or ramps.
         // Plain maze cells still have to be close to the floor height.
-        if (connectors && owner == 0 && Mathf.Abs(local.y - floor * 12) > 0.65f) return false;
+        if (owner != 0 && Mathf.Abs(local.y - floor * 12) > 0.65f) return false;
         // Ordinary ground must lie within 0.3 of the floor plane. This rejects points on roofs,
         // ledges or in the air above a cell.
-        if (!connectors && Mathf.Abs(local.y - floor * 12) > 0.3f) return false;
+        if (owner == 0 && Mathf.Abs(local.y - floor * 12) > 0.3f) return false;
         return true;
     }
 

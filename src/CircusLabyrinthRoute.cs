@@ -190,7 +190,7 @@ public sealed class CharacterAssetData
 			CharacterClipData characterClipData = new CharacterClipData
 			{
 				Name = Text(r),
-				Duration = r.ReadSingle(),
+				Duration = Floats(r, 1)[0],
 				Frames = Count(r, 600)
 			};
 			if (characterClipData.Frames < 2 || characterClipData.Duration <= 0f || characterClipData.Duration > 30f)
@@ -508,7 +508,7 @@ public sealed class CircusCaineRoute
 			}
 		}
 		// Shuffling with the floor's seed makes the tour the same for a given layout.
-		Random random = new Random(mazeLayout.Seed ^ 0x4351494E);
+		System.Random random = new System.Random(mazeLayout.Seed ^ 0x4351494E);
 		foreach (Node value6 in dictionary.Values)
 		{
 			for (int num2 = value6.Edges.Count - 1; num2 > 0; num2--)

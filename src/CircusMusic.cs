@@ -28,8 +28,8 @@ public static class CircusMusic
             float p = z - n, f = 440 * Mathf.Pow(2, (melody[n] - 69) / 12f);
             // The note reaches full volume over the first 4% of its length, then decays.
             float envelope = Mathf.Clamp01(p / .04f) * Mathf.Exp(-p * 2.8f);
-            float vibrato = 1 + .003f * Mathf.Sin(t * 32);
-            float lead = (Mathf.Sin(t * f * Mathf.PI * 2 * vibrato)
+            float vibrato = .003f / 32 * Mathf.Sin(t * 32);
+            float lead = (Mathf.Sin((t + vibrato) * f * Mathf.PI * 2)
                 + .35f * Mathf.Sin(t * f * Mathf.PI * 4)
                 + .16f * Mathf.Sin(t * f * Mathf.PI * 6)) * envelope * .14f;
             float bassF = 440 * Mathf.Pow(2, (bass[bn] - 69) / 12f);

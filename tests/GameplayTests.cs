@@ -430,11 +430,11 @@ public class GameplayTests(HostFixture host)
 		int room = Cell(c => stack.ConnectorRoom(1, c) == 1), closed = Cell(c => stack.ConnectorRoom(1, c) == 2);
 		Assert.True(safe(At(plain, .29f), false));
 		Assert.False(safe(At(plain, .31f), false));
-		Assert.True(safe(At(plain, .64f), true));
-		Assert.False(safe(At(plain, .66f), true));
+		Assert.False(safe(At(plain, .31f), true));
 		Assert.False(safe(At(stack.Hazards.First(h => h.Floor == 1).Cell), true));
 		Assert.False(safe(At(room), false));
-		Assert.True(safe(At(room), true));
+		Assert.True(safe(At(room, .64f), true));
+		Assert.False(safe(At(room, .66f), true));
 		Assert.False(safe(At(closed), true));
 		Assert.False(safe(At(plain) + Vector3.right * 7f * stack.Floors[1].Width, false));
 		Assert.False(safe(At(plain, -24f), false));

@@ -34,6 +34,16 @@ public class SoundTests(HostFixture host)
 		Assert.EndsWith("seed=4242 excerpt=1/1", Regex.Matches(host.Log, @"CIRCUS_AUDIO_VISIT seed=\d+ excerpt=\S+").Last().Value);
 		Assert.Contains(".Soundtrack.Fallback.0.", Music.clip.name);
 		Assert.True(Music.isPlaying && Music.loop);
+		// A steady pitch keeps most of the late note 41 (B4, from 23.78 s) at 493.88 Hz.
+		var pcm = new float[Music.clip.samples];
+		Music.clip.GetData(pcm, 0);
+		double re = 0, im = 0, energy = 0;
+		for (int i = 0, start = (int)(23.81f * 22050); i < 5000; i++)
+		{
+			double sample = pcm[start + i], angle = 2 * System.Math.PI * 493.88 * i / 22050;
+			re += sample * System.Math.Cos(angle); im -= sample * System.Math.Sin(angle); energy += sample * sample;
+		}
+		Assert.InRange(2 * (re * re + im * im) / (5000 * energy), .5, 1);
 		float volume = CircusPlugin.MusicVolume.Value;
 		try
 		{
