@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 
 namespace CircusTests;
 
-/// <summary>Jobs 8 and 10-13, 19-22: the maze's navigation, scrap visibility, hazards, slides, Caine, scanner, clock,
+/// <summary>The maze's navigation, scrap visibility, hazards, slides, Caine, scanner, clock,
 /// harmless mobs and F8, through the host; and the rules they rest on (spike volume, ApplyStart, SafeGround).</summary>
 [Collection("game")]
 public class GameplayTests(HostFixture host)

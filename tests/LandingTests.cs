@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CircusTests;
 
-/// <summary>Jobs 4-7, 9, 22 (F9) and 25: a landing through the host, and what it leaves behind.</summary>
+/// <summary>A landing through the host, and what it leaves behind.</summary>
 [Collection("game")]
 public class LandingTests(HostFixture host)
 {

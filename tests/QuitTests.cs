@@ -2,7 +2,7 @@ using Xunit;
 
 namespace CircusTests;
 
-/// <summary>Job 26, in a host of its own: quitting the application ends the plugin for good; before it, malformed
+/// <summary>In a host of its own: quitting the application ends the plugin for good; before it, malformed
 /// lines are answered with their usage and the session goes on.</summary>
 public class QuitTests
 {

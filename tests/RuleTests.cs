@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CircusTests;
 
-/// <summary>The rules the jobs rest on, through the plugin's own classes.</summary>
+/// <summary>The rules the plugin rests on, through the plugin's own classes.</summary>
 public class RuleTests
 {
 	[Fact]

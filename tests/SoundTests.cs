@@ -12,7 +12,7 @@ using Xunit;
 
 namespace CircusTests;
 
-/// <summary>Jobs 14-18, 23 and 24: music, ambience, atmosphere, animation, the startup watcher and protected audio.</summary>
+/// <summary>Music, ambience, atmosphere, animation, the startup watcher and protected audio.</summary>
 [Collection("game")]
 public class SoundTests(HostFixture host)
 {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CircusTests;
 
-/// <summary>Jobs 1-3: what the plugin does before any command, as the host starts it.</summary>
+/// <summary>What the plugin does before any command, as the host starts it.</summary>
 [Collection("game")]
 public class StartTests(HostFixture host)
 {
