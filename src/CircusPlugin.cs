@@ -150,7 +150,7 @@ namespace CircusLabyrinth
 					// Renderer bounds are world-space AABBs; all eight corners are carried into
 					// portal space and re-enclosed, because that space can be rotated.
 					Bounds bounds = default;
-					bool any = true;
+					bool first = true;
 					foreach (var nativeRenderer in nativeRenderers)
 					{
 						var b = nativeRenderer.bounds;
@@ -166,11 +166,11 @@ namespace CircusLabyrinth
 												b.extents,
 												new Vector3(ix,
 													iy, iz)));
-									if (any)
+									if (first)
 									{
 										bounds = new Bounds(corner,
 											Vector3.zero);
-										any = false;
+										first = false;
 									}
 									else bounds.Encapsulate(corner);
 								}
@@ -228,7 +228,7 @@ namespace CircusLabyrinth
 			// Returns default (zero-size at origin) when no mesh with a renderer is found, and
 			// callers then fit against the 0.1 floor.
 			Bounds result = default;
-			bool any = true;
+			bool first = true;
 			foreach (var filter in root.GetComponentsInChildren<MeshFilter>(
 				true))
 			{
@@ -251,11 +251,11 @@ namespace CircusLabyrinth
 									b.center + Vector3.Scale(
 										b.extents,
 										new Vector3(ix, iy, iz))));
-							if (any)
+							if (first)
 							{
 								result = new Bounds(corner,
 									Vector3.zero);
-								any = false;
+								first = false;
 							}
 							else result.Encapsulate(corner);
 						}
@@ -819,7 +819,7 @@ namespace CircusLabyrinth
 					" fragile=" + Stack.Hazards.Count(h =>
 						h.Floor == floor &&
 						h.Kind == MazeHazardKind.Fragile) +
-					" fragileLength=" + 3f + "m.");
+					" fragileLength=" + MazeHazardPlan.FragileGap + "m.");
 			}
 			Log.LogInfo("CIRCUS_MAZE_DETAIL hedges=" + Interior.HedgeSections + "; lamps=" + Interior.Lamps.Count + "; pumpkins=" + Interior.Pumpkins + "; bodies=" + Interior.Corpses + "; wallEyes=" + Interior.EyePairs + "; opaqueCeilings=" + Interior.OpaqueCeilings + "; interiorShafts=" + (Stack.Count > 1 ? 2 : 0) + ".");
 			Log.LogInfo("CIRCUS_CLOWN_PATROLS outside=" +
@@ -906,7 +906,7 @@ namespace CircusLabyrinth
 			var portals = candidates.Where(p =>
 				p.GetComponent<EntranceTeleport>() != null).ToArray();
 			// Prefers the prefabs named EntranceTeleportA/B and falls back to entranceId 0 and 1.
-			var owner = portals.FirstOrDefault(
+			var mainPrefab = portals.FirstOrDefault(
 				p => p.name == "EntranceTeleportA") ??
 				portals.FirstOrDefault(p =>
 					p.GetComponent<EntranceTeleport>().entranceId == 0);
@@ -914,11 +914,11 @@ namespace CircusLabyrinth
 				p => p.name == "EntranceTeleportB") ??
 				portals.FirstOrDefault(p =>
 					p.GetComponent<EntranceTeleport>().entranceId == 1);
-			if (owner == null || emergency == null)
+			if (mainPrefab == null || emergency == null)
 			{
 				throw new InvalidOperationException("The native main/emergency entrance prefabs are missing.");
 			}
-			Log.LogInfo("CIRCUS_PORTAL_PREFABS main=" + owner.name +
+			Log.LogInfo("CIRCUS_PORTAL_PREFABS main=" + mainPrefab.name +
 				" emergency=" + emergency.name);
 			rm.spawnedSyncedObjects.Clear();
 			for (int i = 0; i < 6; i++)
@@ -926,7 +926,7 @@ namespace CircusLabyrinth
 				// Outside portals face with the exterior; inside ones use fixed yaws of 180, 90
 				// and -90 degrees for main, carousel and wheel.
 				var rotation = i < 3 ? ExteriorRoot.transform.rotation : Quaternion.Euler(0f, i == 4 ? 90f : i == 5 ? -90f : 180f, 0f);
-				var portal = Object.Instantiate(i % 3 == 0 ? owner : emergency, DoorPositions[i], rotation, rm.mapPropsContainer.transform);
+				var portal = Object.Instantiate(i % 3 == 0 ? mainPrefab : emergency, DoorPositions[i], rotation, rm.mapPropsContainer.transform);
 				portal.transform.localScale = Vector3.one;
 				ConfigurePortal(portal.GetComponent<EntranceTeleport>(), i);
 				portal.GetComponent<NetworkObject>().Spawn(true);
@@ -1128,23 +1128,23 @@ namespace CircusLabyrinth
 			{
 				// Server time is used while networking is active so animations line up across
 				// players; otherwise local time is used.
-				double network = NetworkManager.Singleton != null &&
+				double clock = NetworkManager.Singleton != null &&
 					NetworkManager.Singleton.IsListening
 					? NetworkManager.Singleton.ServerTime.Time
 					: Time.time;
-				CircusCaine.Tick(network);
-				Exterior?.Animate(network);
-				Interior?.Animate(network);
-				CircusCharacterAssets.Tick(network);
+				CircusCaine.Tick(clock);
+				Exterior?.Animate(clock);
+				Interior?.Animate(clock);
+				CircusCharacterAssets.Tick(clock);
 				// The inside sky is shown only when the local player is inside the factory, and
 				// the exterior sky only when outside.
-				bool ascending = GameNetworkManager.Instance != null &&
+				bool playerInside = GameNetworkManager.Instance != null &&
 					GameNetworkManager.Instance.localPlayerController !=
 						null &&
 					GameNetworkManager.Instance.localPlayerController
 						.isInsideFactory;
-				Exterior?.SetSkyVisible(!ascending);
-				Interior?.SetSkyVisible(ascending);
+				Exterior?.SetSkyVisible(!playerInside);
+				Interior?.SetSkyVisible(playerInside);
 				// Each camera's original occlusion setting is stored only the first time it is
 				// seen, so RestoreCameras puts back the pre-visit value.
 				foreach (var found in Camera.allCameras)
