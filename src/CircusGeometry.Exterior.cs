@@ -133,10 +133,10 @@ namespace CircusLabyrinth
         {
             // An unknown material name throws KeyNotFoundException here. Names must match a Mat
             // call or the copied palette.
-            var material2 = palette[material];
+            var resolved = palette[material];
             // Shapes are collected per material so each material can be combined into few meshes
             // instead of one renderer per piece.
-            if(!batches.TryGetValue(material2,out var list))batches.Add(material2,list=new List<CombineInstance>());
+            if(!batches.TryGetValue(resolved,out var list))batches.Add(resolved,list=new List<CombineInstance>());
             list.Add(new CombineInstance{mesh=mesh,transform=Matrix4x4.TRS(p,rotation,scale)});
         }
         public void Box(string name,Vector3 p,Vector3 size,string material,bool solid=true,float yaw=0)
@@ -294,11 +294,11 @@ namespace CircusLabyrinth
             HorrorVignettes();
             ForestMarket();
             WanderingMummies();WanderingExteriorClowns();
-            // The outer loop variable x drives the Z coordinate (-245 to 80) and z drives X (-115
-            // to 110). Nodes near the tent, carousel or wheel are left out.
-            for(int x=-245;x<=80;x+=17)for(int z=-115;z<=110;z+=20)
+            // The outer loop runs along Z (-245 to 80) and the inner one along X (-115 to 110).
+            // Nodes near the tent, carousel or wheel are left out.
+            for(int z=-245;z<=80;z+=17)for(int x=-115;x<=110;x+=20)
             {
-                Vector3 p=new Vector3(z,1,x);if((p-Main).magnitude<26||(p-Carousel).magnitude<13||(p-Wheel).magnitude<13)continue;
+                Vector3 p=new Vector3(x,1,z);if((p-Main).magnitude<26||(p-Carousel).magnitude<13||(p-Wheel).magnitude<13)continue;
                 OutsideNodes.Add(p);
             }
             DoorCabin(WheelDoor,0);
@@ -349,7 +349,7 @@ namespace CircusLabyrinth
                     r.Group("UprightGondola_"+i,p,0,g=>{
                         g.Box("Gondola",Vector3.down*1.1f,new Vector3(2.8f,1.5f,3.2f),capturedIndex%2==0?"red":"cream",false);
                         g.Box("GondolaRoof",Vector3.up*.5f,new Vector3(3.1f,.2f,3.4f),"black",false);
-                        for(int z=-1;z<=1;z+=2)g.Rod(new Vector3(z*1.2f,-1,-1.3f),new Vector3(z*1.2f,.5f,-1.3f),.08f,"metal");
+                        for(int side=-1;side<=1;side+=2)g.Rod(new Vector3(side*1.2f,-1,-1.3f),new Vector3(side*1.2f,.5f,-1.3f),.08f,"metal");
                         g.Rod(new Vector3(-1.2f,-.15f,-1.3f),new Vector3(1.2f,-.15f,-1.3f),.1f,"rust");
                         if(capturedIndex%3==0)g.Skull(new Vector3(0,-.05f,-1.65f),.8f,0);
                     },CircusMotionKind.Gondola,i);
@@ -373,9 +373,9 @@ namespace CircusLabyrinth
             {
                 float a=i*Mathf.PI*2/48;Vector3 p=Carousel+new Vector3(Mathf.Cos(a)*13.3f,9.5f,Mathf.Sin(a)*13.3f);
                 Box("CarouselCarvedFascia",p+Vector3.down*.5f,new Vector3(1.85f,1.1f,.3f),i%2==0?"wood":"red",false,90-a*Mathf.Rad2Deg);
-                // Two gold rods per segment, the second lowered by HedgeThickness, form a double
+                // Two gold rods per segment, the second lowered by 1.05, form a double
                 // trim band around the canopy.
-                float b=(i+1)*Mathf.PI*2/48;for(int d=0;d<2;d++)Rod(p-Vector3.up*(d*HedgeThickness),Carousel+new Vector3(Mathf.Cos(b)*13.3f,9.5f-d*HedgeThickness,Mathf.Sin(b)*13.3f),.12f,"gold");
+                float b=(i+1)*Mathf.PI*2/48;for(int d=0;d<2;d++)Rod(p-Vector3.up*(d*1.05f),Carousel+new Vector3(Mathf.Cos(b)*13.3f,9.5f-d*1.05f,Mathf.Sin(b)*13.3f),.12f,"gold");
                 Ball(p,Vector3.one*.27f,"bulb");
                 if(i%6==0)Skull(p+Vector3.up*.45f,.9f,90-a*Mathf.Rad2Deg);
                 TornPennant(p,.65f,1.1f,i%2==0?"red":"canvas");

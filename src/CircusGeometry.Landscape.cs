@@ -18,7 +18,7 @@ public void ExitDoor(Vector3 p,string title,float yaw=0)
 /// Cells sit 7 units apart and are centred on the origin. On a 29 wide grid, index 0 lands at
 /// (-98,0,-98) and index 30 at (-91,0,-91).
 /// </summary>
-public Vector3 Cell(MazeLayout maze,int index){return new Vector3((index%maze.Width-(maze.Width-1)*.5f)*7f,0,(index/maze.Width-(maze.Height-1)*.5f)*7f);}
+public Vector3 Cell(MazeLayout maze,int index){return new Vector3((index%maze.Width-(maze.Width-1)*.5f)*CellSize,0,(index/maze.Width-(maze.Height-1)*.5f)*CellSize);}
 /// <summary>
 /// Only a 29 by 29 layout is accepted; any other size throws before anything is built.
 /// </summary>
@@ -170,15 +170,15 @@ void MountainBoundary()
         GameObject barrierNode=Node("BoundaryCliffBarrier"); barrierNode.layer=8;
         barrierNode.transform.localPosition=foot+outward*2.5f+Vector3.up*16;
         // The collider is at least 6 tall and covers roughly the lower tier of the cliff.
-        float peak=Mathf.Max(6,MountainPeak(mid)*.65f+.4f);
+        float barrierHeight=Mathf.Max(6,MountainPeak(mid)*.65f+.4f);
         // This position replaces the one set just above. The box is centred half its height up,
         // less 0.5.
-        barrierNode.transform.localPosition=foot+outward*2.5f+Vector3.up*(peak*.5f-.5f);
+        barrierNode.transform.localPosition=foot+outward*2.5f+Vector3.up*(barrierHeight*.5f-.5f);
         // The yaw is taken from the same 180 and 240 radii as the ellipse.
         barrierNode.transform.localRotation=Quaternion.Euler(0,Mathf.Atan2(240*Mathf.Sin(mid),180*Mathf.Cos(mid))*Mathf.Rad2Deg,0);
         // The extra 1.5 of width makes neighbouring boxes overlap, so there are no cracks at the
         // segment joins.
-        barrierNode.AddComponent<BoxCollider>().size=new Vector3(arc+1.5f,peak,4);
+        barrierNode.AddComponent<BoxCollider>().size=new Vector3(arc+1.5f,barrierHeight,4);
         MountainSegments++;
     }
 }
@@ -209,7 +209,7 @@ void HorrorVignettes()
         else if(scene%3==1)
         {
             // Hanged: human forms hang from a gallows, watched by eyes above.
-            for(int z=-1;z<=1;z+=2)Rod(c+Vector3.right*z*2.3f,c+new Vector3(z*2.3f,6,0),.28f,"wood");
+            for(int side=-1;side<=1;side+=2)Rod(c+Vector3.right*side*2.3f,c+new Vector3(side*2.3f,6,0),.28f,"wood");
             Rod(c+new Vector3(-2.5f,6,0),c+new Vector3(2.5f,6,0),.25f,"wood");
             for(int body=0;body<3;body++){Vector3 h=c+new Vector3(-1.5f+body*1.5f,0,.25f*body);Rod(h+Vector3.up*6,h+Vector3.up*3.7f,.035f,"wood");Skull(h+Vector3.up*3.35f,.8f,body*13);Ellipsoid(h+Vector3.up*2.5f,new Vector3(.7f,1.2f,.42f),"cloth",Quaternion.identity);for(int side=-1;side<=1;side+=2){Rod(h+new Vector3(side*.3f,2.9f,0),h+new Vector3(side*.5f,1.7f,0),.17f,"cloth");Rod(h+new Vector3(side*.2f,2,0),h+new Vector3(side*.25f,.8f,0),.22f,"cloth");}}
             Pumpkin(c+new Vector3(2,0,-2),.7f,scene);
@@ -282,8 +282,8 @@ void ForestMarket()
                         Vector3 nextPost=post+direction.normalized*3.25f;
                         // The rail is sampled at 9 points. Any point within 4.9 of the road drops
                         // the rail so it never crosses the path.
-                        bool path=true;for(int step=0;step<=8;step++)if(DistanceToApproach(Vector3.Lerp(post,nextPost,step/8f))<4.9f)path=false;
-                        if(!path)continue;
+                        bool clear=true;for(int step=0;step<=8;step++)if(DistanceToApproach(Vector3.Lerp(post,nextPost,step/8f))<4.9f)clear=false;
+                        if(!clear)continue;
                         for(int rail=0;rail<2;rail++)Box("ApproachFenceRail",(post+nextPost)*.5f+Vector3.up*(.45f+rail*.55f),new Vector3(.12f,.12f,3.25f),"wood",true,Mathf.Atan2(direction.x,direction.z)*Mathf.Rad2Deg);
                     }
                 }

@@ -28,7 +28,7 @@ public sealed partial class CircusGeometry
                 var start = new Vector3(Mathf.Cos(a) * radius, -.35f, Mathf.Sin(a) * radius);
                 var end = new Vector3(Mathf.Cos(b) * radius, -.35f, Mathf.Sin(b) * radius);
                 int base0 = vertices.Count;
-                vertices.AddRange(new[] { start, end, Vector3.up * (height * .22f), Vector3.down * CircusGeometry.ParkourRadius });
+                vertices.AddRange(new[] { start, end, Vector3.up * (height * .22f), Vector3.down * .55f });
                 uvs.AddRange(new[] { Vector2.zero, Vector2.right, new Vector2(.5f, 1), new Vector2(.5f, .1f) });
                 triangles.AddRange(new[] { base0, base0 + 2, base0 + 1, base0, base0 + 1, base0 + 3 });
                 // Branch rods appear only on the five lower tiers and on every third blade, offset

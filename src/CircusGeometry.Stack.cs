@@ -51,7 +51,7 @@ public sealed partial class CircusGeometry
                     new(7.025f, 0.28f, 7.025f), "wood", true);
                 OpaqueCeilings++;
                 if (!stack.IsHazardCell(floor, cell))
-                    TiledFloor("MazeCellFloor", center + Vector3.down * .25f, new(7, .5f, 7), "checker");
+                    TiledFloor("MazeCellFloor", center + Vector3.down * .25f, new(CellSize, .5f, CellSize), "checker");
                 bool room = false;
                 // Only north and west hedges are built per cell; the shared south and east walls
                 // come from the neighbouring cell, which avoids doubled hedges.
@@ -81,7 +81,7 @@ public sealed partial class CircusGeometry
             {
                 // Floors are stacked 12 units apart, and every floor-height calculation here uses
                 // the same step.
-                float y = floor * 12f;
+                float y = floor * MazeStack.FloorSpacing;
                 TiledFloor("InteriorStairLanding", new(-35, y - .2f, -14), new(21, .4f, 7), "wood");
                 TiledFloor("InteriorStairBackLanding", new(-35, y - .2f, 14), new(21, .4f, 7), "wood");
                 ConnectorLamp(new(-44, y, -15.5f), 8000 + floor);
@@ -98,14 +98,14 @@ public sealed partial class CircusGeometry
         // above.
         for (int level = 0; level < stack.Count - 1; level++)
         {
-            float y = level * 12f;
+            float y = level * MazeStack.FloorSpacing;
             Walkway(new(-40, y, -10.5f), new(-40, y + 6, 10.5f), 4.2f, 0);
             Landing(new(-35, y + 6, 13), new(16, .4f, 5), false, false);
-            Walkway(new(-30, y + 6, 10.5f), new(-30, y + 12, -10.5f), 4.2f, 0);
+            Walkway(new(-30, y + 6, 10.5f), new(-30, y + MazeStack.FloorSpacing, -10.5f), 4.2f, 0);
             ConnectorLamp(new(-43, y + 6, 14), 8100 + level);
             ConnectorLamp(new(-27, y + 6, 14), 8500 + level);
             RampLamps(new(-40, y, -10.5f), new(-40, y + 6, 10.5f), -1, 8600 + level * 10);
-            RampLamps(new(-30, y + 6, 10.5f), new(-30, y + 12, -10.5f), 1, 8700 + level * 10);
+            RampLamps(new(-30, y + 6, 10.5f), new(-30, y + MazeStack.FloorSpacing, -10.5f), 1, 8700 + level * 10);
         }
         if (stack.Count > 1)
         {
@@ -142,7 +142,7 @@ public sealed partial class CircusGeometry
     private void EncloseVerticalRoom(MazeStack stack, Vector3 center)
     {
         // The roof sits 5.8 above the top floor. With three floors that gives 2 * 12 + 5.8 = 29.8.
-        float roofY = (stack.Count - 1) * 12f + 5.8f;
+        float roofY = (stack.Count - 1) * MazeStack.FloorSpacing + 5.8f;
         for (int side = -1; side <= 1; side += 2)
             Box("InteriorShaftSideWall", center + new Vector3(side * 10.5f, roofY / 2f, 0),
                 new(.3f, roofY, 35), "wood", true);
@@ -151,14 +151,14 @@ public sealed partial class CircusGeometry
         Box("InteriorShaftRoof", center + Vector3.up * roofY, new(21.3f, .3f, 35.3f), "wood", true);
         for (int floor = 0; floor < stack.Count; floor++)
         {
-            float y = floor * 12f;
+            float y = floor * MazeStack.FloorSpacing;
             for (int side = -1; side <= 1; side += 2)
                 Box("InteriorStairDoorJamb", center + new Vector3(side * 6.9f, y + 2.8f, -17.5f),
                     new(7.2f, 5.6f, .3f), "wood", true);
             // Between floors the lintel fills the gap up to the next floor at +12, while the top
             // floor only reaches the roof at +5.8. The lintel then covers everything above hedge
             // height.
-            float sky = floor == stack.Count - 1 ? 5.8f : 12f;
+            float sky = floor == stack.Count - 1 ? 5.8f : MazeStack.FloorSpacing;
             Box("InteriorStairDoorLintel", center + new Vector3(0, y + (sky + HedgeHeight) / 2, -17.5f),
                 new(21, sky - HedgeHeight, .3f), "wood", true);
         }

@@ -24,13 +24,13 @@ namespace CircusLabyrinth {
       // Offset between the matching vertex on the two sides; it holds only because each grid is
       // exactly 50 vertices. Cap triangles copy their vertices so they get their own UVs and flat
       // normals instead of sharing the sheet's smoothed ones.
-      int up=50;Action<int,int,int,bool>Add=(a,b,c,end)=>{int oo=v.Count;foreach(int k in new[]{a,b,c}){Vector3 u=v[k];v.Add(u);uv.Add(end?new Vector2(u.z*.45f,u.y*.45f):new Vector2(u.x*.45f,u.z*.45f));}t.AddRange(new[]{oo,oo+1,oo+2});};
+      int sheetOffset=50;Action<int,int,int,bool>Add=(a,b,c,end)=>{int oo=v.Count;foreach(int k in new[]{a,b,c}){Vector3 u=v[k];v.Add(u);uv.Add(end?new Vector2(u.z*.45f,u.y*.45f):new Vector2(u.x*.45f,u.z*.45f));}t.AddRange(new[]{oo,oo+1,oo+2});};
       // Index 40+i is the top row of the first sheet and i its bottom row, so this closes the top
       // and bottom of the hedge between the two sheets, projecting UVs onto XZ.
-      for(int i=0;i<9;i++){int low=40+i,high=low+up;Add(low,high,low+1,false);Add(low+1,high,high+1,false);Add(i,i+1,i+up,false);Add(i+1,i+up+1,i+up,false);}
+      for(int i=0;i<9;i++){int low=40+i,high=low+sheetOffset;Add(low,high,low+1,false);Add(low+1,high,high+1,false);Add(i,i+1,i+sheetOffset,false);Add(i+1,i+sheetOffset+1,i+sheetOffset,false);}
       // Columns 0 and 9 are the two ends; the winding is mirrored per end so both caps face
       // outward, with UVs projected onto ZY.
-      for(int row=0;row<4;row++)for(int side=0;side<=9;side+=9){int s=row*10+side,t0=s+10,s2=s+up,t2=t0+up;if(side==0){Add(s,s2,t0,true);Add(s2,t2,t0,true);}else{Add(s,t0,s2,true);Add(s2,t0,t2,true);}}
+      for(int row=0;row<4;row++)for(int column=0;column<=9;column+=9){int s=row*10+column,t0=s+10,s2=s+sheetOffset,t2=t0+sheetOffset;if(column==0){Add(s,s2,t0,true);Add(s2,t2,t0,true);}else{Add(s,t0,s2,true);Add(s2,t0,t2,true);}}
       var m=new Mesh{name="OrganicHedge_"+index};m.vertices=v.ToArray();m.triangles=t.ToArray();m.uv=uv.ToArray();m.RecalculateNormals();m.RecalculateTangents();
       // The mesh is built along local X and rotated by q, so a hedge whose long axis is Z gets
       // turned 90 degrees.
@@ -80,7 +80,7 @@ namespace CircusLabyrinth {
         else if(key=="wood"){float grain=Mathf.Sin(x*.19f+Mathf.Sin(y*.013f)*4);o=Color.white*(.50f+.17f*grain+.25f*n);if(x%128<3)o=Color.white*.15f;}
         else if(key=="trap"){float hex=Mathf.Sin(x*.034f+Mathf.Sin(y*.06f)*2f);o=Color.white*(.35f+.3f*n+.16f*Mathf.Sin(y*.13f));if(Mathf.Abs(hex)<.065f||y%128<5)o=new Color(.04f,.025f,.015f);if((x+y)%180<24)o=Color.Lerp(o,new Color(.8f,.55f,.18f),.55f);
         }else if(key=="pine"){float y1=Mathf.Sin(x*.65f+y*.39f)*Mathf.Sin(x*.19f-y*.8f);o=Color.white*(.35f+.3f*n+.25f*Mathf.Abs(y1));}
-        else if(key=="canvas"||key=="cloth"||key=="bandage"||key=="rags"||key=="purple"){Color b=Color.white;float thread=.55f+.28f*n,seam=y%3==0||x%3==0?.08f:0;o=b*(thread+seam);}
+        else if(key=="canvas"||key=="cloth"||key=="bandage"||key=="rags"||key=="purple"){float thread=.55f+.28f*n,seam=y%3==0||x%3==0?.08f:0;o=Color.white*(thread+seam);}
         else if(key=="orange")o=Color.white*(.65f+.25f*n+.1f*Mathf.Cos(nx*60));
         else if(key=="hedge")o=new Color(.14f,.31f,.07f)*(.5f+n);
         else o=Color.white*(.40f+.35f*n+.20f*weave);
@@ -162,7 +162,7 @@ namespace CircusLabyrinth {
     /// <summary>
     /// Each floor of a stack is raised 12 units above the one below it.
     /// </summary>
-    public Vector3 StackCell(MazeStack stack,int floor,int cell)=>Cell(stack.Floors[floor],cell)+Vector3.up*(floor*12f);
+    public Vector3 StackCell(MazeStack stack,int floor,int cell)=>Cell(stack.Floors[floor],cell)+Vector3.up*(floor*MazeStack.FloorSpacing);
     /// <summary>
     /// The reward is offset along the hazard's direction turned 180 degrees. Without a landing cell
     /// it sits halfway between Cell and NearCell, pushed by half the length less 1.1.

@@ -65,7 +65,7 @@ public sealed partial class CircusGeometry
     {
         // If a factory supplies the character, the procedural body is skipped entirely.
         if (CharacterFactory?.Invoke(Root, "mummy", index, patrol) == true) return;
-        Ellipsoid(new Vector3(0f, 1.45f, 0f), new Vector3(0.70f, HedgeThickness, 0.42f), "rags",
+        Ellipsoid(new Vector3(0f, 1.45f, 0f), new Vector3(0.70f, 1.05f, 0.42f), "rags",
             Quaternion.Euler(9f, 0f, 0f));
         WrapLimb(new Vector3(0f, 1.12f, 0f), new Vector3(0f, 1.90f, 0.04f), 0.31f, 10);
         Group("MummyWrappedHead", new Vector3(0.04f, 2.16f, -0.08f), 0f, g =>
@@ -104,7 +104,7 @@ public sealed partial class CircusGeometry
         }
         // Front: loose torn fabric.
         for (int i = 0; i < 5; i++)
-            TornPennant(new Vector3(-0.30f + i * 0.14f, 1.30f, -0.23f), 0.20f, ParkourRadius + i % 2 * 0.18f,
+            TornPennant(new Vector3(-0.30f + i * 0.14f, 1.30f, -0.23f), 0.20f, 0.55f + i % 2 * 0.18f,
                 i % 2 == 0 ? "bandage" : "rags");
     }
 
@@ -151,12 +151,12 @@ public sealed partial class CircusGeometry
     {
         // Counted before the factory check, so it also counts clowns a factory supplied.
         ClownRiders++;
-        Group("SeatedHorrorClown_" + index, new Vector3(-0.1f, ParkourRadius, 0f), -90f, c =>
+        Group("SeatedHorrorClown_" + index, new Vector3(-0.1f, 0.55f, 0f), -90f, c =>
         {
             // Returning here skips only the procedural body. The group itself is still created.
             if (CharacterFactory?.Invoke(c.Root, "clown", index, null) == true) return;
             // Seated, bent limbs and a face oriented toward -Z.
-            c.Ellipsoid(new Vector3(0, ParkourRadius, 0), new(.62f, HedgeThickness, .43f), index % 2 == 0 ? "purple" : "red",
+            c.Ellipsoid(new Vector3(0, .55f, 0), new(.62f, 1.05f, .43f), index % 2 == 0 ? "purple" : "red",
                 Quaternion.Euler(8, 0, 0));
             for (int i = 0; i < 3; i++) c.Ball(new(0, .38f + i * .21f, -.24f), Vector3.one * .115f, "bone");
             for (int side = -1; side <= 1; side += 2)
@@ -172,7 +172,7 @@ public sealed partial class CircusGeometry
                 c.Ellipsoid(new(Mathf.Cos(a) * .35f, 1.03f, Mathf.Sin(a) * .24f),
                     new(.20f, .09f, .22f), "bone", Quaternion.identity);
             }
-            c.Ellipsoid(new(0, 1.42f, 0), new(.59f, .76f, ParkourRadius), "bone", Quaternion.Euler(0, 0, 7));
+            c.Ellipsoid(new(0, 1.42f, 0), new(.59f, .76f, .55f), "bone", Quaternion.Euler(0, 0, 7));
             for (int side = -1; side <= 1; side += 2)
             {
                 c.Ellipsoid(new(side * .14f, 1.51f, -.247f), new(.21f, .22f, .065f), "black", Quaternion.Euler(0, 0, side * 18));
@@ -222,11 +222,11 @@ public sealed partial class CircusGeometry
     public static Vector3[] ParkourFalseSteps(MazeHazardPlan plan)
     {
         Vector3[] p = ParkourSteps(plan);
-        List<Vector3> false_ = [];
+        List<Vector3> decoys = [];
         // Decoys mirror every even-indexed step across x at the same height and z, so each one
         // sits beside a real step. Nine steps give five decoys; six give three.
-        for (int i = 0; i < p.Length; i += 2) false_.Add(new(-p[i].x, p[i].y, p[i].z));
-        return false_.ToArray();
+        for (int i = 0; i < p.Length; i += 2) decoys.Add(new(-p[i].x, p[i].y, p[i].z));
+        return decoys.ToArray();
     }
 
 
@@ -235,7 +235,7 @@ public sealed partial class CircusGeometry
         for (int l = 0; l < stack.Count; l++)
         {
             // Each maze floor sits 12 units above the one below.
-            float y = l * 12f;
+            float y = l * MazeStack.FloorSpacing;
             TiledFloor("SlideTopLanding", new(35f, y - .2f, -.75f), new(21f, .4f, 5.5f), "wood");
             // Keep the ladder/control landing walled so falling to the base floor cannot enter
             // the side door of the high slide lane; its only safe interaction path is intact.
@@ -265,15 +265,15 @@ public sealed partial class CircusGeometry
         {
             // The leading and trailing points sit flat on the landings, at z = -1.5 on the upper
             // floor and z = 29 on the lower floor. The chute meets both floors without a step.
-            List<Vector3> pts = new() { new(38, l * 12f, -1.5f) };
+            List<Vector3> pts = new() { new(38, l * MazeStack.FloorSpacing, -1.5f) };
             for (int i = 0; i <= 32; i++)
             {
                 float t = i / 32f;
                 // A genuine downward descent with curvature in both heading and slope.
                 pts.Add(new(38 + Mathf.Sin(t * Mathf.PI) * 1.7f,
-                    (l - t * t * (3 - 2 * t)) * 12f, 27 * t));
+                    (l - t * t * (3 - 2 * t)) * MazeStack.FloorSpacing, 27 * t));
             }
-            pts.Add(new(38, (l - 1) * 12f, 29));
+            pts.Add(new(38, (l - 1) * MazeStack.FloorSpacing, 29));
             CircusSlideGeometry slide = new()
             {
                 UpperFloor = l,
@@ -345,28 +345,28 @@ public sealed partial class CircusGeometry
         collider.layer = 8;
         collider.AddComponent<MeshCollider>().sharedMesh = mesh; // one deliberately continuous downward surface
         Vector3 a = slide.Points[0];
-        Triangle(a + new Vector3(-.55f, .015f, -.5f), a + new Vector3(ParkourRadius, .015f, -.5f),
+        Triangle(a + new Vector3(-.55f, .015f, -.5f), a + new Vector3(.55f, .015f, -.5f),
             a + new Vector3(0, .015f, .5f), "cream");
     }
 
     void WanderingExteriorClowns()
     {
-        for (int last = 0; last < 6; last++)
+        for (int clown = 0; clown < 6; clown++)
         {
             // Each clown starts one point after the matching mummy, uses eight points, and sits at
             // 0.65 on the opposite side to that mummy.
-            int first = 9 + last * 6;
+            int first = 9 + clown * 6;
             Vector3[] points = new Vector3[8];
             for (int i = 0; i < points.Length; i++)
             {
                 int approachIndex = Math.Min(Approach.Length - 2, first + i);
                 Vector3 offset = Vector3.Cross((Approach[approachIndex + 1] - Approach[approachIndex]).normalized, Vector3.up);
-                points[i] = Approach[approachIndex] + offset * (last % 2 == 0 ? -.65f : .65f);
+                points[i] = Approach[approachIndex] + offset * (clown % 2 == 0 ? -.65f : .65f);
                 points[i].y = 0.04f;
             }
             // Floor -1 marks an exterior route, and AddWalkingClown uses that to tell inside from
             // outside.
-            AddWalkingClown(new CircusClownRoute { Floor = -1, Index = last, Patrol = new CircusPatrol(points) });
+            AddWalkingClown(new CircusClownRoute { Floor = -1, Index = clown, Patrol = new CircusPatrol(points) });
         }
     }
 
@@ -412,9 +412,9 @@ public sealed partial class CircusGeometry
     void WanderingInteriorClowns(MazeStack stack)
     {
         for (int floor = 0; floor < stack.Count; floor++)
-            for (int last = 0; last < 3; last++)
+            for (int clown = 0; clown < 3; clown++)
             {
-                int index = floor * 3 + last;
+                int index = floor * 3 + clown;
                 int[] cells = ClownRouteCells(stack, floor, index);
                 // A patrol needs at least two points, so floors without a usable route get no
                 // clown for this index.
@@ -457,7 +457,7 @@ public sealed partial class CircusGeometry
                 g.Ellipsoid(new(0, -.85f, -.12f), new(.30f, .24f, .52f), "black", Quaternion.identity);
             });
             MovingParts.Add(new CircusMovingPart(leg, CircusMotionKind.MummyLeg, index * 2 + (side > 0 ? 1 : 0)) { Patrol = patrol });
-            Rod(new(side * .30f, 1.65f, 0), new(side * .43f, HedgeThickness, -.08f), .17f, "purple");
+            Rod(new(side * .30f, 1.65f, 0), new(side * .43f, 1.05f, -.08f), .17f, "purple");
         }
         Ball(new(0, 1.99f, -.34f), Vector3.one * .20f, "red");
         Ellipsoid(new(0, 1.82f, -.25f), new(.40f, .15f, .06f), "black", Quaternion.identity);
