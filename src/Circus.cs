@@ -150,7 +150,7 @@ namespace CircusLabyrinth
             // The scan node is placed at two thirds of the body height, for example 1.7 for the
             // default 2.55.
             CircusScanNodes.Configure(root, "CircusMobScanNode", Vector3.up * (height * 2f / 3f),
-                "Surprise surprise, not a monster", 1, inside, 45);
+                CircusScanNodes.MobHeader, 1, inside, CircusScanNodes.MobRange);
             return mob;
         }
         /// <summary>
@@ -319,9 +319,9 @@ namespace CircusLabyrinth
             requestedSnapshot = false;
             nextSnapshot = 0f;
             foreach (CircusHazardGeometry hazard in CircusPlugin.Interior.Hazards)
-                foreach (CircusFallingGeometry pit in hazard.FallingPlatforms)
-                    panels.Add(pit.Id, new PanelState { Geometry = pit, Rest = pit.Panel.localPosition,
-                        Rotation = pit.Panel.localRotation, Colliders = pit.Panel.GetComponentsInChildren<Collider>() });
+                foreach (CircusFallingGeometry platform in hazard.FallingPlatforms)
+                    panels.Add(platform.Id, new PanelState { Geometry = platform, Rest = platform.Panel.localPosition,
+                        Rotation = platform.Panel.localRotation, Colliders = platform.Panel.GetComponentsInChildren<Collider>() });
         }
         internal static void EndVisit() { panels.Clear(); requestedSnapshot = false; }
         private static void Register(NetworkManager net)
@@ -355,13 +355,9 @@ namespace CircusLabyrinth
                 using (var writer = new FastBufferWriter(8 + panels.Count * 12, Unity.Collections.Allocator.Temp, -1))
                 {
                     writer.WriteValueSafe(seed);
-                    int count = panels.Count;
-                    writer.WriteValueSafe(count);
+                    writer.WriteValueSafe(panels.Count);
                     foreach (var pair in panels) {
-                        // The count variable is reused here to hold each panel id before it is
-                        // written.
-                        count = pair.Key;
-                        writer.WriteValueSafe(count);
+                        writer.WriteValueSafe(pair.Key);
                         writer.WriteValueSafe(pair.Value.Started);
                     }
                     registered.CustomMessagingManager.SendNamedMessage(SyncMessage, sender, writer);
@@ -411,9 +407,9 @@ namespace CircusLabyrinth
             double now = net != null && net.IsListening ? net.ServerTime.Time : Time.time;
             // The authority is the host, or this machine when no session is running. Only the
             // authority detects players stepping on panels.
-            bool controlled = net == null || !net.IsListening || net.IsServer;
+            bool authority = net == null || !net.IsListening || net.IsServer;
             // Clients ask the server for a snapshot at most once per second until one arrives.
-            if (!controlled && !requestedSnapshot && registered != null && Time.unscaledTime >= nextSnapshot)
+            if (!authority && !requestedSnapshot && registered != null && Time.unscaledTime >= nextSnapshot)
             {
                 nextSnapshot = Time.unscaledTime + 1f;
                 using (var writer = new FastBufferWriter(8, Unity.Collections.Allocator.Temp, -1))
@@ -425,17 +421,17 @@ namespace CircusLabyrinth
             foreach (var pair in panels)
             {
                 PanelState state = pair.Value;
-                CircusFallingGeometry pit = state.Geometry;
-                if (controlled && state.Started < 0.0)
+                CircusFallingGeometry platform = state.Geometry;
+                if (authority && state.Started < 0.0)
                 {
                     foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
                     {
                         if (player == null || !player.isPlayerControlled || player.isPlayerDead || !player.isInsideFactory) continue;
-                        Vector3 local = LocalPoint(pit.Hazard, player);
-                        if (!pit.OnSurface(local)) continue;
+                        Vector3 local = LocalPoint(platform.Hazard, player);
+                        if (!platform.OnSurface(local)) continue;
                         state.Started = now;
                         Send(pair.Key, now);
-                        CircusPlugin.Log.LogInfo("CIRCUS_FRAGILE_STARTED id=" + pair.Key + " round=" + (pit.Radius > 0f));
+                        CircusPlugin.Log.LogInfo("CIRCUS_FRAGILE_STARTED id=" + pair.Key + " round=" + (platform.Radius > 0f));
                         break;
                     }
                 }
@@ -443,10 +439,10 @@ namespace CircusLabyrinth
                 float elapsed = (float)(now - state.Started);
                 // For the first 0.9 seconds the panel shakes in place: a 0.025 m bob and up to 2.8
                 // degrees of roll.
-                if (elapsed < 0.9f)
+                if (elapsed < MazeHazardPlan.WarningSeconds)
                 {
-                    pit.Panel.localPosition = state.Rest + Vector3.up * Mathf.Sin(elapsed * 44f) * 0.025f;
-                    pit.Panel.localRotation = state.Rotation * Quaternion.Euler(0f, 0f, Mathf.Sin(elapsed * 35f) * 2.8f);
+                    platform.Panel.localPosition = state.Rest + Vector3.up * Mathf.Sin(elapsed * 44f) * 0.025f;
+                    platform.Panel.localRotation = state.Rotation * Quaternion.Euler(0f, 0f, Mathf.Sin(elapsed * 35f) * 2.8f);
                     continue;
                 }
                 // The colliders are switched off when the drop begins, so players on the panel
@@ -454,12 +450,12 @@ namespace CircusLabyrinth
                 foreach (Collider collider in state.Colliders) if (collider != null) collider.enabled = false;
                 // The fall time is capped at 2.2 seconds. The drop is 5·t² metres, which reaches
                 // 24.2 m at the cap.
-                float fall = Mathf.Min(2.2f, elapsed - 0.9f);
-                pit.Panel.localPosition = state.Rest + Vector3.down * (fall * fall * 5f);
-                pit.Panel.localRotation = state.Rotation * Quaternion.Euler(fall * 28f, 0f, fall * 18f);
+                float fall = Mathf.Min(2.2f, elapsed - MazeHazardPlan.WarningSeconds);
+                platform.Panel.localPosition = state.Rest + Vector3.down * (fall * fall * 5f);
+                platform.Panel.localRotation = state.Rotation * Quaternion.Euler(fall * 28f, 0f, fall * 18f);
                 // 3.1 seconds is the 0.9 seconds of shaking plus the 2.2-second fall. After that
                 // the panel is hidden.
-                if (elapsed > 3.1f && pit.Panel.gameObject.activeSelf) pit.Panel.gameObject.SetActive(false);
+                if (elapsed > 3.1f && platform.Panel.gameObject.activeSelf) platform.Panel.gameObject.SetActive(false);
             }
             PlayerControllerB localPlayer = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
             if (localPlayer == null || localPlayer.isPlayerDead || !localPlayer.isInsideFactory) return;

@@ -44,8 +44,8 @@ seed=CircusPlugin.Layout.Seed;
 route=new CircusCaineRoute(CircusPlugin.Stack);
 encounter=new CircusCaineEncounter();
 root=new GameObject("Caine_InteriorRunner").transform; root.SetParent(CircusPlugin.MazeRoot.transform,false);
-if(!CircusCharacterAssets.CreateCaine(root,2.1f)) {Object.Destroy(root.gameObject);root=null;CircusPlugin.Log.LogError("CIRCUS_CAINE_MODEL_MISSING");return;}
-CircusHarmlessMob.Attach(root,true,2.1f,0.4f);
+if(!CircusCharacterAssets.CreateCaine(root,CircusCaineRoute.Height)) {Object.Destroy(root.gameObject);root=null;CircusPlugin.Log.LogError("CIRCUS_CAINE_MODEL_MISSING");return;}
+CircusHarmlessMob.Attach(root,true,CircusCaineRoute.Height,CircusCaineRoute.BodyRadius);
 root.Find("CircusMobScanNode").GetComponent<ScanNodeProperties>().subText="Caine";
 source=root.gameObject.AddComponent<AudioSource>(); source.playOnAwake=false; source.loop=true; source.spatialBlend=1; source.dopplerLevel=0; source.rolloffMode=AudioRolloffMode.Linear; source.minDistance=3f; source.maxDistance=28f; source.volume=0.5f; source.priority=100;
 // The runner stays hidden until Tick has a ready route, so clients never show it at a guessed
@@ -56,16 +56,16 @@ var network=NetworkManager.Singleton;
 // The host, or a single-player session with no listening network, decides speed and epoch itself
 // and broadcasts them; clients wait for that message instead.
 if(!(network!=null && network.IsListening) || network.IsServer) {
-float player=4.6f;
-if(StartOfRound.Instance!=null) foreach(var candidate in StartOfRound.Instance.allPlayerScripts) if(candidate!=null && candidate.isPlayerControlled && !candidate.isPlayerDead) {player=candidate.movementSpeed;break;}
-speed=CircusCaineRoute.SpeedFromPlayer(player);
+float playerSpeed=4.6f;
+if(StartOfRound.Instance!=null) foreach(var candidate in StartOfRound.Instance.allPlayerScripts) if(candidate!=null && candidate.isPlayerControlled && !candidate.isPlayerDead) {playerSpeed=candidate.movementSpeed;break;}
+speed=CircusCaineRoute.SpeedFromPlayer(playerSpeed);
 // The epoch is taken on the clock the route is sampled against: server time when networked,
 // otherwise local game time.
 epoch=network!=null&&network.IsListening?network.ServerTime.Time:Time.time;
 ready=true;
 Send();
 }
-CircusPlugin.Log.LogInfo($"CIRCUS_CAINE_READY height={2.1f} floors={CircusPlugin.Stack.Count} covered={string.Join(",",route.CoveredCells)} points={route.Points.Length} speed={(ready?speed.ToString():"awaiting host")} harmless=True chase=False");
+CircusPlugin.Log.LogInfo($"CIRCUS_CAINE_READY height={CircusCaineRoute.Height} floors={CircusPlugin.Stack.Count} covered={string.Join(",",route.CoveredCells)} points={route.Points.Length} speed={(ready?speed.ToString():"awaiting host")} harmless=True chase=False");
 }
 private static void Register(NetworkManager net) {
 // Handlers are registered once per NetworkManager; a different manager first drops the handlers on
@@ -93,7 +93,7 @@ private static void Send(ulong? recipient=null) {
 if(registered==null || !registered.IsListening || !registered.IsServer || !ready) return;
 // 24 bytes holds the int seed, float speed and double epoch in that order, which ReceiveState
 // reads back in the same order.
-using(var writer=new FastBufferWriter(24,Unity.Collections.Allocator.Temp)) {writer.WriteValueSafe(ref seed);writer.WriteValueSafe(ref speed);writer.WriteValueSafe(ref epoch);
+using(var writer=new FastBufferWriter(24,Unity.Collections.Allocator.Temp)) {writer.WriteValueSafe(in seed);writer.WriteValueSafe(in speed);writer.WriteValueSafe(in epoch);
 if(recipient.HasValue) registered.CustomMessagingManager.SendNamedMessage(StateMessage,recipient.Value,writer,NetworkDelivery.ReliableSequenced);
 else registered.CustomMessagingManager.SendNamedMessageToAll(StateMessage,writer,NetworkDelivery.ReliableSequenced);
 }
@@ -104,7 +104,7 @@ Register(NetworkManager.Singleton);
 if(!ready) {
 // Until the host's state arrives, a client asks for it at most once per second of unscaled time,
 // sending its own seed so the host can ignore requests from a different layout.
-if(registered!=null && registered.IsListening && Time.unscaledTime>=nextRequest){nextRequest=Time.unscaledTime+1f;using(var writer=new FastBufferWriter(sizeof(int),Unity.Collections.Allocator.Temp)) {writer.WriteValueSafe(ref seed);registered.CustomMessagingManager.SendNamedMessage(RequestMessage,NetworkManager.ServerClientId,writer,NetworkDelivery.ReliableSequenced);}}
+if(registered!=null && registered.IsListening && Time.unscaledTime>=nextRequest){nextRequest=Time.unscaledTime+1f;using(var writer=new FastBufferWriter(sizeof(int),Unity.Collections.Allocator.Temp)) {writer.WriteValueSafe(in seed);registered.CustomMessagingManager.SendNamedMessage(RequestMessage,NetworkManager.ServerClientId,writer,NetworkDelivery.ReliableSequenced);}}
 return;
 }
 // Elapsed time is clamped at zero so a clock slightly behind the epoch samples the route start
@@ -129,7 +129,7 @@ if(Mathf.Abs(delta.y)>2.5f || delta.sqrMagnitude>36f) continue;
 Vector3 eye=candidate.gameplayCamera!=null?candidate.gameplayCamera.transform.position:candidate.transform.position+Vector3.up*1.5f;
 // The ray starts about 1.575 units above the root, near head height of the 2.1 unit model, and
 // ignores triggers so scan nodes do not block it.
-if(!Physics.Linecast(root.position+Vector3.up*1.5749999f,eye,StartOfRound.Instance.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore)) { visible=true;break;}
+if(!Physics.Linecast(root.position+Vector3.up*(CircusCaineRoute.Height*.75f),eye,StartOfRound.Instance.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore)) { visible=true;break;}
 }
 }
 bool audible=encounter.Tick(clock,playerInside,visible);

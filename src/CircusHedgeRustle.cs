@@ -15,16 +15,16 @@ public static class CircusHedgeRustle
         if (stack == null) return false;
         // The +0.5 lets a listener slightly below a floor still count as on it. Anyone more than 3
         // above the floor, for example while climbing stairs, gets no rustle.
-        int floor = (int)Math.Floor((listener.y + .5f) / 12f);
+        int floor = (int)Math.Floor((listener.y + .5f) / MazeStack.FloorSpacing);
         if (floor < 0 || floor >= stack.Count
-            || listener.y - floor * 12f > 3f) return false;
+            || listener.y - floor * MazeStack.FloorSpacing > 3f) return false;
 
         var maze = stack.Floors[floor];
-        float y = floor * 12f;
+        float y = floor * MazeStack.FloorSpacing;
         // World x and z map to a column and row, with the cell grid centred on the origin and each
         // cell 7 units wide.
-        int player = (int)Math.Round(listener.x / 7f) + maze.Width / 2;
-        int depth = (int)Math.Round(listener.z / 7f) + maze.Height / 2;
+        int listenerColumn = (int)Math.Round(listener.x / CircusGeometry.CellSize) + maze.Width / 2;
+        int listenerRow = (int)Math.Round(listener.z / CircusGeometry.CellSize) + maze.Height / 2;
         int found = 0;
         Vector3 selected = default;
         void Consider(int cell, int direction, Vector3 normal)
@@ -33,8 +33,8 @@ public static class CircusHedgeRustle
             if ((maze.Openings[cell] & (1 << direction)) != 0
                 || across >= 0 && stack.ConnectorRoom(floor, across) != 0) return;
             int column = cell % maze.Width, row = cell / maze.Width;
-            Vector3 cellCenter = new((column - maze.Width / 2) * 7f, y,
-                (row - maze.Height / 2) * 7f);
+            Vector3 cellCenter = new((column - maze.Width / 2) * CircusGeometry.CellSize, y,
+                (row - maze.Height / 2) * CircusGeometry.CellSize);
             Vector3 hedgeFace = cellCenter + normal * 3.5f;
             Vector3 along = new(normal.z, 0, -normal.x);
             Vector3 delta = listener - hedgeFace;
@@ -54,8 +54,8 @@ public static class CircusHedgeRustle
             if (random.Next(++found) == 0) selected = sprayOrigin;
         }
 
-        for (int i = Math.Max(0, depth - 1); i <= Math.Min(maze.Height - 1, depth + 1); i++)
-            for (int j = Math.Max(0, player - 1); j <= Math.Min(maze.Width - 1, player + 1); j++)
+        for (int i = Math.Max(0, listenerRow - 1); i <= Math.Min(maze.Height - 1, listenerRow + 1); i++)
+            for (int j = Math.Max(0, listenerColumn - 1); j <= Math.Min(maze.Width - 1, listenerColumn + 1); j++)
             {
                 int cell = i * maze.Width + j;
                 if (stack.ConnectorRoom(floor, cell) != 0) continue;

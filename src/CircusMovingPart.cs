@@ -22,8 +22,8 @@ public sealed class CircusMovingPart(Transform target, CircusMotionKind kind, in
             // lockstep.
             CircusPatrolPose pose = Patrol.Sample(seconds + Index * 17);
             Target.localPosition = pose.Position;
-            // The figure faces against the route direction. 57.29578 converts radians to degrees.
-            Target.localRotation = Quaternion.Euler(0, Mathf.Atan2(-pose.Direction.x, -pose.Direction.z) * 57.29578f, 0);
+            // The figure faces against the route direction.
+            Target.localRotation = Quaternion.Euler(0, Mathf.Atan2(-pose.Direction.x, -pose.Direction.z) * Mathf.Rad2Deg, 0);
         }
         else if (Kind == CircusMotionKind.MummyLeg || Kind == CircusMotionKind.MummyArm)
         {
@@ -37,8 +37,8 @@ public sealed class CircusMovingPart(Transform target, CircusMotionKind kind, in
         }
         else if (Kind == CircusMotionKind.ClownWave)
         {
-            float phase = (float)Math.Sin(seconds * 2.1 + Index * 1.7) * 24;
-            Target.localRotation = RestRotation * Quaternion.Euler(0, (float)Math.Sin(seconds * .8 + Index) * 12, phase);
+            float roll = (float)Math.Sin(seconds * 2.1 + Index * 1.7) * 24;
+            Target.localRotation = RestRotation * Quaternion.Euler(0, (float)Math.Sin(seconds * .8 + Index) * 12, roll);
         }
         else if (Kind == CircusMotionKind.Eye) Target.localScale = new(RestScale.x, RestScale.y * CircusTiming.EyeOpening(seconds, Index), RestScale.z);
         else if (Kind == CircusMotionKind.Horse) Target.localPosition = RestPosition + Vector3.up * (float)(Math.Sin(seconds * 1.1 + Index * .8) * .18);

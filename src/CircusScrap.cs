@@ -76,9 +76,9 @@ internal static class CircusScrap {
                 Entries.Add(BuildEntry(definition, definition.TwoHanded ? twoTemplate : oneTemplate, Entries.Count));
             var contents = Entries.Select(e => (ExtendedContent)ExtendedItem.Create(e.Item)).ToArray();
             // Every entry was just added by BuildEntry, so Find cannot return null here.
-            foreach (ExtendedItem ll in contents.Cast<ExtendedItem>()) {
-                var definition = Find(ll.Item)!.Definition;
-                ll.LevelMatchingProperties.planetNames.Add(new StringWithRarity("Circus Labyrinth", definition.Rarity));
+            foreach (ExtendedItem extendedItem in contents.Cast<ExtendedItem>()) {
+                var definition = Find(extendedItem.Item)!.Definition;
+                extendedItem.LevelMatchingProperties.planetNames.Add(new StringWithRarity("Circus Labyrinth", definition.Rarity));
             }
             PatchedContent.RegisterExtendedMod(ExtendedMod.Create("Circus Labyrinth", "ExampleAuthor", contents));
         } catch { Dispose(); throw; }

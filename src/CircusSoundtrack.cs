@@ -41,26 +41,26 @@ internal static class CircusSoundtrack
 		source.playOnAwake = false;
 		source.dopplerLevel = 0f;
 		source.priority = 100;
-		string text = Path.Combine(directory, "audio", "segments");
+		string segmentDirectory = Path.Combine(directory, "audio", "segments");
 		// Ordinal sorting keeps excerpt indices the same regardless of the order the filesystem
 		// lists files in.
-		string[] array = ((!Directory.Exists(text)) ? Array.Empty<string>() : Directory.GetFiles(text, "carnival-*.ogg").OrderBy((string p) => p, StringComparer.Ordinal).ToArray());
-		if (array.Length != 0)
+		string[] segmentFiles = ((!Directory.Exists(segmentDirectory)) ? Array.Empty<string>() : Directory.GetFiles(segmentDirectory, "carnival-*.ogg").OrderBy((string p) => p, StringComparer.Ordinal).ToArray());
+		if (segmentFiles.Length != 0)
 		{
 			// The array is sized before any load starts, so each coroutine fills only its own
 			// slot. Slots stay null until loaded, and Tick waits while the selected slot is null.
-			clips = new AudioClip[array.Length];
-			for (int num = 0; num < array.Length; num++)
+			clips = new AudioClip[segmentFiles.Length];
+			for (int index = 0; index < segmentFiles.Length; index++)
 			{
-				runtime.StartCoroutine(Load(array[num], num));
+				runtime.StartCoroutine(Load(segmentFiles[index], index));
 			}
 		}
 		else
 		{
-			string text2 = CircusPlugin.MusicFile.Value;
-			string text3 = (Path.IsPathRooted(text2) ? text2 : Path.Combine(directory, text2));
+			string musicFile = CircusPlugin.MusicFile.Value;
+			string musicPath = (Path.IsPathRooted(musicFile) ? musicFile : Path.Combine(directory, musicFile));
 			clips = new AudioClip[1];
-			runtime.StartCoroutine(Load(text3, 0));
+			runtime.StartCoroutine(Load(musicPath, 0));
 		}
 	}
 
@@ -75,7 +75,7 @@ internal static class CircusSoundtrack
 		// Any extension other than .wav or .mp3 is decoded as Ogg Vorbis.
 		AudioType type = ((ext == ".wav") ? AudioType.WAV : ((ext == ".mp3") ? AudioType.MPEG : AudioType.OGGVORBIS));
 		using UnityWebRequest request = UnityWebRequestMultimedia.GetAudioClip(new Uri(Path.GetFullPath(path)).AbsoluteUri, type);
-		((DownloadHandlerAudioClip)(object)request.downloadHandler).streamAudio = true;
+		((DownloadHandlerAudioClip)request.downloadHandler).streamAudio = true;
 		request.timeout = 60;
 		yield return request.SendWebRequest();
 		if (request.result != UnityWebRequest.Result.Success)
@@ -90,14 +90,14 @@ internal static class CircusSoundtrack
 		}
 		catch (Exception ex)
 		{
-			CircusPlugin.Log.LogWarning((object)("Soundtrack decode: " + ex.Message));
+			CircusPlugin.Log.LogWarning("Soundtrack decode: " + ex.Message);
 		}
 		// A null, zero-length or failed clip is replaced by the generated fallback. That way a
 		// finished load never leaves its slot empty.
 		if (!(audioClip == null) && !(audioClip.length <= 0f) && audioClip.loadState != AudioDataLoadState.Failed)
 		{
 			clips[index] = ProtectedAudio.Own(audioClip, "Soundtrack." + index);
-			CircusPlugin.Log.LogInfo((object)$"CIRCUS_AUDIO_READY excerpt={index + 1}/{clips.Length} duration={audioClip.length:F1}s preloaded=True streaming=True.");
+			CircusPlugin.Log.LogInfo($"CIRCUS_AUDIO_READY excerpt={index + 1}/{clips.Length} duration={audioClip.length:F1}s preloaded=True streaming=True.");
 		}
 		else
 		{
@@ -107,7 +107,7 @@ internal static class CircusSoundtrack
 
 	private static void UseFallback(int index, string reason)
 	{
-		CircusPlugin.Log.LogWarning((object)(reason + "; using the original calliope fallback."));
+		CircusPlugin.Log.LogWarning(reason + "; using the original calliope fallback.");
 		clips[index] = ProtectedAudio.Own(CircusMusic.Create(), "Soundtrack.Fallback." + index);
 	}
 
@@ -122,13 +122,13 @@ internal static class CircusSoundtrack
 		// Unbinding forces Tick to rebind the clip and pick a fresh start offset for this visit.
 		ProtectedAudio.Bind(source, null);
 		source.volume = 0f;
-		CircusPlugin.Log.LogInfo((object)$"CIRCUS_AUDIO_VISIT seed={visitSeed} excerpt={selected + 1}/{clips.Length} gain=0.75; entire exterior and maze.");
+		CircusPlugin.Log.LogInfo($"CIRCUS_AUDIO_VISIT seed={visitSeed} excerpt={selected + 1}/{clips.Length} gain=0.75; entire exterior and maze.");
 	}
 
 	internal static void EndVisit()
 	{
 		visiting = false;
-		if ((UnityEngine.Object)source != (UnityEngine.Object)null)
+		if (source != null)
 		{
 			source.Stop();
 			ProtectedAudio.Bind(source, null);
@@ -138,11 +138,11 @@ internal static class CircusSoundtrack
 
 	internal static void Tick()
 	{
-		if ((UnityEngine.Object)source == (UnityEngine.Object)null || !visiting || !CircusPlugin.Active || selected < 0 || (UnityEngine.Object)clips[selected] == (UnityEngine.Object)null)
+		if (source == null || !visiting || !CircusPlugin.Active || selected < 0 || clips[selected] == null)
 		{
 			return;
 		}
-		if ((UnityEngine.Object)source.clip != (UnityEngine.Object)clips[selected])
+		if (source.clip != clips[selected])
 		{
 			ProtectedAudio.Bind(source, clips[selected]);
 			// A single clip longer than 1200 s plays only a 1200 s window. For example, a 3000 s
@@ -151,12 +151,12 @@ internal static class CircusSoundtrack
 			source.time = fallbackStart;
 			ProtectedAudio.Play(source, clips[selected]);
 		}
-		GameNetcodeStuff.PlayerControllerB playerControllerB = ((!((UnityEngine.Object)GameNetworkManager.Instance != (UnityEngine.Object)null)) ? null : GameNetworkManager.Instance.localPlayerController);
-		float num = (((UnityEngine.Object)playerControllerB != (UnityEngine.Object)null && playerControllerB.isInsideFactory) ? 1f : 0.6f);
+		GameNetcodeStuff.PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+		float placeGain = ((local != null && local.isInsideFactory) ? 1f : 0.6f);
 		// Volume fades at 0.24 per second of unscaled time toward 75% of the setting, reduced to
 		// 60% of that outside the factory. At setting 1 the targets are 0.75 inside and 0.45
 		// outside, and a fade from silence takes about 3.1 s.
-		source.volume = Mathf.MoveTowards(source.volume, CircusPlugin.MusicVolume.Value * 0.75f * num, Time.unscaledDeltaTime * 0.24f);
+		source.volume = Mathf.MoveTowards(source.volume, CircusPlugin.MusicVolume.Value * 0.75f * placeGain, Time.unscaledDeltaTime * 0.24f);
 		if (!source.isPlaying)
 		{
 			ProtectedAudio.Play(source, clips[selected]);
@@ -172,17 +172,17 @@ internal static class CircusSoundtrack
 	{
 		// Stops playback before the source and clips are destroyed.
 		EndVisit();
-		if ((UnityEngine.Object)source != (UnityEngine.Object)null)
+		if (source != null)
 		{
-			UnityEngine.Object.Destroy((UnityEngine.Object)(object)source.gameObject);
+			UnityEngine.Object.Destroy(source.gameObject);
 		}
 		if (clips != null)
 		{
-			foreach (AudioClip val in clips)
+			foreach (AudioClip clip in clips)
 			{
-				if ((UnityEngine.Object)val != (UnityEngine.Object)null)
+				if (clip != null)
 				{
-					UnityEngine.Object.Destroy((UnityEngine.Object)(object)val);
+					UnityEngine.Object.Destroy(clip);
 				}
 			}
 		}

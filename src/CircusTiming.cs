@@ -9,12 +9,12 @@ namespace CircusLabyrinth
         public static int ChooseExcerpt(int seed, int count, int previous = -1)
         {
             if (count < 1) throw new System.ArgumentOutOfRangeException(nameof(count));
-            var offsets = new System.Random(unchecked(seed ^ 980726053));
+            var random = new System.Random(unchecked(seed ^ 980726053));
             if (count == 1) return 0;
-            if (previous < 0 || previous >= count) return offsets.Next(count);
+            if (previous < 0 || previous >= count) return random.Next(count);
             // Draw from count - 1 slots and shift past previous, so with count 4 and previous 2 a
             // draw of 2 becomes 3 and each other index stays equally likely.
-            int draw = offsets.Next(count - 1);
+            int draw = random.Next(count - 1);
             return draw >= previous ? draw + 1 : draw;
         }
 
