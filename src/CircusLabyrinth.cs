@@ -59,7 +59,7 @@ internal static class CircusMobBridge
         {
             // Half the floor width in world units, since each cell is 7 wide.
             float half = stack.Floors[floor].Width * 3.5f;
-            float y = floor * 12f + 5.4f;
+            float y = floor * MazeStack.FloorSpacing + 5.4f;
             void Roof(float x0, float x1, float z0, float z1)
             {
                 // Empty or inverted spans give no volume. This happens when a floor is too narrow
@@ -84,13 +84,13 @@ internal static class CircusMobBridge
         Vector3 local = world - CircusPlugin.MazeOffset;
         // Floors are stacked 12 units apart, so rounding the local height picks the nearest floor.
         // A point 5.9 above floor 1's base (y=17.9) still maps to floor 1.
-        int floor = Mathf.RoundToInt(local.y / 12f);
+        int floor = Mathf.RoundToInt(local.y / MazeStack.FloorSpacing);
         if (floor < 0 || floor >= stack.Count) return false;
         var layout = stack.Floors[floor];
         // Cells are 7 units wide and the grid is centred on the maze origin. On a 10-wide floor,
         // local x = -35 maps to column 0 and x = 34.9 maps to column 9.
-        int x = Mathf.FloorToInt(local.x / 7f + layout.Width / 2f);
-        int z = Mathf.FloorToInt(local.z / 7f + layout.Height / 2f);
+        int x = Mathf.FloorToInt(local.x / CircusGeometry.CellSize + layout.Width / 2f);
+        int z = Mathf.FloorToInt(local.z / CircusGeometry.CellSize + layout.Height / 2f);
         if (x < 0 || x >= layout.Width || z < 0 || z >= layout.Height) return false;
         int cell = z * layout.Width + x;
         int owner = stack.ConnectorRoom(floor, cell);
@@ -99,10 +99,10 @@ internal static class CircusMobBridge
         if (owner == 2 || !connectors && owner != 0 || stack.IsHazardCell(floor, cell)) return false;
         // Connector cells may sit up to 0.65 off the floor plane, to allow for steps or ramps.
         // Plain maze cells still have to be close to the floor height.
-        if (owner != 0 && Mathf.Abs(local.y - floor * 12) > 0.65f) return false;
+        if (owner != 0 && Mathf.Abs(local.y - floor * MazeStack.FloorSpacing) > 0.65f) return false;
         // Ordinary ground must lie within 0.3 of the floor plane. This rejects points on roofs,
         // ledges or in the air above a cell.
-        if (owner == 0 && Mathf.Abs(local.y - floor * 12) > 0.3f) return false;
+        if (owner == 0 && Mathf.Abs(local.y - floor * MazeStack.FloorSpacing) > 0.3f) return false;
         return true;
     }
 
@@ -116,10 +116,10 @@ internal static class CircusMobBridge
             for (int cell = 0; cell < stack.Floors[floor].Openings.Length; cell++)
                 if (stack.ConnectorRoom(floor, cell) == 0 && !stack.IsHazardCell(floor, cell))
                 {
-                    var hit = CircusPlugin.MazeOffset + CircusPlugin.Interior.StackCell(stack, floor, cell);
+                    var cellPosition = CircusPlugin.MazeOffset + CircusPlugin.Interior.StackCell(stack, floor, cell);
                     // Spawn points must snap to the navmesh within 1 unit and stay within 0.6
                     // vertically. Points that snap to a different floor are dropped.
-                    if (NavMesh.SamplePosition(hit, out var sample, 1f, NavMesh.AllAreas) && Mathf.Abs(sample.position.y - hit.y) < 0.6f)
+                    if (NavMesh.SamplePosition(cellPosition, out var sample, 1f, NavMesh.AllAreas) && Mathf.Abs(sample.position.y - cellPosition.y) < 0.6f)
                         spawns.Add(sample.position);
                 }
         // With no usable spawn point the maze is not registered with the other mod.
@@ -192,7 +192,7 @@ internal static class CircusParkourRewards
             int value = reward.Plan.Reward!.Value;
             // The value must be 70..90 and also unchanged by the item's own clamp. Otherwise an
             // exception is thrown rather than spawning an item with a changed value.
-            if (value < 70 || value > 90 || entry.Definition.ClampValue(value) != value) throw new InvalidOperationException("Invalid parkour reward value");
+            if (value < MazeStack.RewardMinValue || value > MazeStack.RewardMaxValue || entry.Definition.ClampValue(value) != value) throw new InvalidOperationException("Invalid parkour reward value");
             // The 0.35 lift keeps the item from spawning inside the bridge surface.
             var go = UnityEngine.Object.Instantiate(entry.Prefab, reward.Position + Vector3.up * 0.35f, Quaternion.Euler(entry.Item.restingRotation));
             var grab = go.GetComponent<GrabbableObject>(); grab.fallTime = 0f; grab.SetScrapValue(value);

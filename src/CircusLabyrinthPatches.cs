@@ -35,7 +35,7 @@ internal static class MoonReferencePatch
 	/// level list first.
 	/// </summary>
 	[HarmonyPrefix]
-	[HarmonyPriority(800)]
+	[HarmonyPriority(Priority.First)]
 	[HarmonyBefore(new string[] { "imabatby.lethallevelloader" })]
 	private static void Prefix(StartOfRound __instance)
 	{
@@ -47,7 +47,7 @@ internal static class MoonReferencePatch
 internal static class MazePatch
 {
 	[HarmonyPrefix]
-	[HarmonyPriority(800)]
+	[HarmonyPriority(Priority.First)]
 	private static void Prefix(RoundManager __instance)
 	{
 		if (CircusPlugin.Active)
@@ -103,7 +103,7 @@ internal static class PortalPatch
 	[HarmonyPostfix]
 	private static void Postfix(EntranceTeleport __instance)
 	{
-		if (CircusPlugin.Active && (UnityEngine.Object)CircusPlugin.Runtime != (UnityEngine.Object)null)
+		if (CircusPlugin.Active && CircusPlugin.Runtime != null)
 		{
 			// Configuration runs as a coroutine so it can finish after Awake has returned.
 			CircusPlugin.Runtime.StartCoroutine(CircusPlugin.ConfigurePortalAfterSpawn(__instance));
