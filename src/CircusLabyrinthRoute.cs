@@ -31,37 +31,37 @@ public sealed class CharacterAssetData
 
 	private static int Count(BinaryReader r, int limit)
 	{
-		int num = r.ReadInt32();
-		if (num < 0 || num > limit)
+		int count = r.ReadInt32();
+		if (count < 0 || count > limit)
 		{
-			throw new InvalidDataException("Character count out of range: " + num);
+			throw new InvalidDataException("Character count out of range: " + count);
 		}
-		return num;
+		return count;
 	}
 
 	private static string Text(BinaryReader r)
 	{
-		int num = Count(r, 4096);
-		byte[] array = r.ReadBytes(num);
-		if (array.Length != num)
+		int length = Count(r, 4096);
+		byte[] bytes = r.ReadBytes(length);
+		if (bytes.Length != length)
 		{
 			throw new EndOfStreamException();
 		}
-		return System.Text.Encoding.UTF8.GetString(array);
+		return System.Text.Encoding.UTF8.GetString(bytes);
 	}
 
 	private static float[] Floats(BinaryReader r, int n)
 	{
-		float[] array = new float[n];
+		float[] values = new float[n];
 		for (int i = 0; i < n; i++)
 		{
-			array[i] = r.ReadSingle();
-			if (float.IsNaN(array[i]) || float.IsInfinity(array[i]))
+			values[i] = r.ReadSingle();
+			if (float.IsNaN(values[i]) || float.IsInfinity(values[i]))
 			{
 				throw new InvalidDataException("Non-finite character value");
 			}
 		}
-		return array;
+		return values;
 	}
 
 	public static CharacterAssetData Read(string path)
@@ -77,17 +77,17 @@ public sealed class CharacterAssetData
 		{
 			Key = Text(r)
 		};
-		int num = Count(r, 256);
+		int boneCount = Count(r, 256);
 		// Rigs with fewer than 15 bones are rejected.
-		if (num < 15)
+		if (boneCount < 15)
 		{
 			throw new InvalidDataException("Character has no articulated rig");
 		}
-		characterAssetData.BoneNames = new string[num];
-		characterAssetData.Parents = new int[num];
-		characterAssetData.LocalPositions = new float[num][];
-		characterAssetData.BindPositions = new float[num][];
-		for (int i = 0; i < num; i++)
+		characterAssetData.BoneNames = new string[boneCount];
+		characterAssetData.Parents = new int[boneCount];
+		characterAssetData.LocalPositions = new float[boneCount][];
+		characterAssetData.BindPositions = new float[boneCount][];
+		for (int i = 0; i < boneCount; i++)
 		{
 			characterAssetData.BoneNames[i] = Text(r);
 			characterAssetData.Parents[i] = r.ReadInt32();
@@ -120,72 +120,72 @@ public sealed class CharacterAssetData
 		}
 		for (int k = 0; k < characterAssetData.Lods.Length; k++)
 		{
-			int num2 = Count(r, 100000);
-			int num3 = Count(r, 32);
+			int vertexCount = Count(r, 100000);
+			int submeshCount = Count(r, 32);
 			// Each vertex stores 8 floats, 4 bone indices and 4 weights.
 			CharacterMeshData characterMeshData = new CharacterMeshData
 			{
-				Vertices = new float[num2 * 8],
-				Bones = new ushort[num2 * 4],
-				Weights = new float[num2 * 4],
-				Materials = new int[num3],
-				Indices = new int[num3][]
+				Vertices = new float[vertexCount * 8],
+				Bones = new ushort[vertexCount * 4],
+				Weights = new float[vertexCount * 4],
+				Materials = new int[submeshCount],
+				Indices = new int[submeshCount][]
 			};
-			for (int l = 0; l < num2; l++)
+			for (int l = 0; l < vertexCount; l++)
 			{
 				Array.Copy(Floats(r, 8), 0, characterMeshData.Vertices, l * 8, 8);
 				for (int m = 0; m < 4; m++)
 				{
-					ushort num4 = r.ReadUInt16();
-					if (num4 >= num)
+					ushort bone = r.ReadUInt16();
+					if (bone >= boneCount)
 					{
 						throw new InvalidDataException("Invalid skin bone");
 					}
-					characterMeshData.Bones[l * 4 + m] = num4;
+					characterMeshData.Bones[l * 4 + m] = bone;
 				}
-				float[] array = Floats(r, 4);
-				float num5 = 0f;
+				float[] weights = Floats(r, 4);
+				float weightSum = 0f;
 				for (int n = 0; n < 4; n++)
 				{
-					if (array[n] < 0f || array[n] > 1f)
+					if (weights[n] < 0f || weights[n] > 1f)
 					{
 						throw new InvalidDataException("Invalid skin weight");
 					}
-					characterMeshData.Weights[l * 4 + n] = array[n];
-					num5 += array[n];
+					characterMeshData.Weights[l * 4 + n] = weights[n];
+					weightSum += weights[n];
 				}
 				// The four weights must sum to 1 within 0.002.
-				if (Math.Abs(num5 - 1f) > 0.002)
+				if (Math.Abs(weightSum - 1f) > 0.002)
 				{
 					throw new InvalidDataException("Unnormalized skin weights");
 				}
 			}
-			for (int num6 = 0; num6 < num3; num6++)
+			for (int submesh = 0; submesh < submeshCount; submesh++)
 			{
-				characterMeshData.Materials[num6] = r.ReadInt32();
-				if (characterMeshData.Materials[num6] < 0 || characterMeshData.Materials[num6] >= characterAssetData.Materials.Length)
+				characterMeshData.Materials[submesh] = r.ReadInt32();
+				if (characterMeshData.Materials[submesh] < 0 || characterMeshData.Materials[submesh] >= characterAssetData.Materials.Length)
 				{
 					throw new InvalidDataException("Invalid skin material");
 				}
-				int[] array2 = new int[Count(r, 300000)];
-				if (array2.Length % 3 != 0)
+				int[] indices = new int[Count(r, 300000)];
+				if (indices.Length % 3 != 0)
 				{
 					throw new InvalidDataException("Non-triangular skin");
 				}
-				for (int num7 = 0; num7 < array2.Length; num7++)
+				for (int index = 0; index < indices.Length; index++)
 				{
-					array2[num7] = r.ReadInt32();
-					if (array2[num7] < 0 || array2[num7] >= num2)
+					indices[index] = r.ReadInt32();
+					if (indices[index] < 0 || indices[index] >= vertexCount)
 					{
 						throw new InvalidDataException("Invalid skin index");
 					}
 				}
-				characterMeshData.Indices[num6] = array2;
+				characterMeshData.Indices[submesh] = indices;
 			}
 			characterAssetData.Lods[k] = characterMeshData;
 		}
 		characterAssetData.Clips = new CharacterClipData[Count(r, 8)];
-		for (int num8 = 0; num8 < characterAssetData.Clips.Length; num8++)
+		for (int c = 0; c < characterAssetData.Clips.Length; c++)
 		{
 			CharacterClipData characterClipData = new CharacterClipData
 			{
@@ -199,8 +199,8 @@ public sealed class CharacterAssetData
 			}
 			// Each frame holds 3 floats plus 4 per bone. With 20 bones and 60 frames that is 60 ×
 			// 83 = 4980 floats.
-			characterClipData.Samples = Floats(r, characterClipData.Frames * (3 + num * 4));
-			characterAssetData.Clips[num8] = characterClipData;
+			characterClipData.Samples = Floats(r, characterClipData.Frames * (3 + boneCount * 4));
+			characterAssetData.Clips[c] = characterClipData;
 		}
 		if (fileStream.Position != fileStream.Length)
 		{
@@ -283,7 +283,7 @@ public sealed class CircusCaineRoute
 
 		public Node Other(Node n)
 		{
-			if (!(n != A))
+			if (n == A)
 			{
 				return B;
 			}
@@ -304,69 +304,68 @@ public sealed class CircusCaineRoute
 
 	public CircusCaineRoute(MazeStack stack)
 	{
-		Floor[] array = new Floor[stack.Count];
+		Floor[] floors = new Floor[stack.Count];
 		CoveredCells = new int[stack.Count];
 		for (int i = 0; i < stack.Count; i++)
 		{
-			array[i] = BuildFloor(stack, i, out CoveredCells[i]);
+			floors[i] = BuildFloor(stack, i, out CoveredCells[i]);
 		}
-		List<CaineWaypoint> list = new List<CaineWaypoint>();
-		Add(list, new CaineWaypoint(array[0].Root.Position));
-		List<int> list2 = new List<int>();
+		List<CaineWaypoint> route = new List<CaineWaypoint>();
+		Add(route, new CaineWaypoint(floors[0].Root.Position));
+		List<int> floorOrder = new List<int>();
 		for (int j = 0; j < stack.Count; j++)
 		{
-			list2.Add(j);
+			floorOrder.Add(j);
 		}
 		// Floors are visited up and then back down without repeating the ends. For 4 floors the
 		// order is 0,1,2,3,2,1, and the closing Stairs call returns to floor 0.
-		for (int num = stack.Count - 2; num > 0; num--)
+		for (int i = stack.Count - 2; i > 0; i--)
 		{
-			list2.Add(num);
+			floorOrder.Add(i);
 		}
-		int position = 0;
+		int currentFloor = 0;
 		do
 		{
-			foreach (int item in list2)
+			foreach (int nextFloor in floorOrder)
 			{
-				Stairs(list, position, item);
-				position = item;
-				Floor floor = array[item];
+				Stairs(route, currentFloor, nextFloor);
+				currentFloor = nextFloor;
+				Floor floor = floors[nextFloor];
 				// A finished tour restarts from its beginning.
 				if (floor.Cursor == floor.Tour.Count - 1)
 				{
 					floor.Cursor = 0;
 				}
-				ToNode(list, floor.Tour[floor.Cursor]);
+				ToNode(route, floor.Tour[floor.Cursor]);
 				// Each visit covers at most 24 tour steps, then walks back to the root through
 				// parents. The next Stairs call therefore always starts from the stair cell.
-				int num2 = Math.Min(floor.Cursor + 24, floor.Tour.Count - 1);
-				for (int k = floor.Cursor + 1; k <= num2; k++)
+				int tourEnd = Math.Min(floor.Cursor + 24, floor.Tour.Count - 1);
+				for (int k = floor.Cursor + 1; k <= tourEnd; k++)
 				{
-					Traverse(list, floor.Tour[k - 1], floor.Tour[k]);
+					Traverse(route, floor.Tour[k - 1], floor.Tour[k]);
 				}
-				floor.Cursor = num2;
-				floor.Covered |= num2 == floor.Tour.Count - 1;
-				for (Node node2 = floor.Tour[num2]; node2.Parent != null; node2 = node2.Parent)
+				floor.Cursor = tourEnd;
+				floor.Covered |= tourEnd == floor.Tour.Count - 1;
+				for (Node node = floor.Tour[tourEnd]; node.Parent != null; node = node.Parent)
 				{
-					Traverse(list, node2, node2.Parent);
+					Traverse(route, node, node.Parent);
 				}
 			}
 			// The whole up-and-down sweep repeats until every floor's tour has reached its end.
-			bool flag = true;
-			foreach (Floor item2 in array)
+			bool allCovered = true;
+			foreach (Floor floor in floors)
 			{
-				flag &= item2.Covered;
+				allCovered &= floor.Covered;
 			}
-			if (!flag)
+			if (allCovered)
 			{
-				continue;
+				break;
 			}
-			break;
 		}
 		while (true);
-		Stairs(list, position, 0);
-		Add(list, new CaineWaypoint(array[0].Root.Position));
-		Points = list.ToArray();
+		Stairs(route, currentFloor, 0);
+		Add(route, new CaineWaypoint(floors[0].Root.Position));
+		Points = route.ToArray();
 		starts = new double[Points.Length];
 		for (int l = 1; l < Points.Length; l++)
 		{
@@ -384,49 +383,49 @@ public sealed class CircusCaineRoute
 		MazeLayout mazeLayout = stack.Floors[f];
 		// Cells are 7 units apart and centred on the floor, and floors are 12 units apart. For
 		// width 9, cell 0 has x = (0 − 4) × 7 = −28.
-		return new Vector3((float)((c % mazeLayout.Width - mazeLayout.Width / 2) * 7), f * 12f, (float)((c / mazeLayout.Width - mazeLayout.Height / 2) * 7));
+		return new Vector3((c % mazeLayout.Width - mazeLayout.Width / 2) * CircusGeometry.CellSize, f * MazeStack.FloorSpacing, (c / mazeLayout.Width - mazeLayout.Height / 2) * CircusGeometry.CellSize);
 	}
 
 	private static Floor BuildFloor(MazeStack stack, int f, out int covered)
 	{
-		void Link(Node lr, Node ls, CaineWaypoint[] points)
+		void Link(Node a, Node b, CaineWaypoint[] points)
 		{
-			Edge lt2 = new Edge
+			Edge edge = new Edge
 			{
-				A = lr,
-				B = ls,
+				A = a,
+				B = b,
 				Points = points
 			};
-			lr.Edges.Add(lt2);
-			ls.Edges.Add(lt2);
+			a.Edges.Add(edge);
+			b.Edges.Add(edge);
 		}
 		MazeLayout mazeLayout = stack.Floors[f];
-		Dictionary<int, Node> dictionary = new Dictionary<int, Node>();
+		Dictionary<int, Node> nodes = new Dictionary<int, Node>();
 		for (int i = 0; i < mazeLayout.Openings.Length; i++)
 		{
 			// Connector-room cells are excluded except the stair cell, and hazard cells are always
 			// excluded.
 			if ((stack.ConnectorRoom(f, i) == 0 || i == stack.StairCell(f)) && !stack.IsHazardCell(f, i))
 			{
-				dictionary.Add(i, new Node
+				nodes.Add(i, new Node
 				{
 					Cell = i,
 					Position = Cell(stack, f, i)
 				});
 			}
 		}
-		foreach (Node value in dictionary.Values)
+		foreach (Node current in nodes.Values)
 		{
 			// Only directions 0 and 1 are checked from each cell, so each passage is linked once.
 			for (int j = 0; j < 2; j++)
 			{
-				int num = mazeLayout.Neighbour(value.Cell, j);
-				if ((mazeLayout.Openings[value.Cell] & (1 << j)) != 0 && dictionary.TryGetValue(num, out var value2))
+				int neighbour = mazeLayout.Neighbour(current.Cell, j);
+				if ((mazeLayout.Openings[current.Cell] & (1 << j)) != 0 && nodes.TryGetValue(neighbour, out var neighbourNode))
 				{
-					Link(value, value2, new CaineWaypoint[2]
+					Link(current, neighbourNode, new CaineWaypoint[2]
 					{
-						new CaineWaypoint(value.Position),
-						new CaineWaypoint(value2.Position)
+						new CaineWaypoint(current.Position),
+						new CaineWaypoint(neighbourNode.Position)
 					});
 				}
 			}
@@ -438,122 +437,122 @@ public sealed class CircusCaineRoute
 				continue;
 			}
 			int key = mazeLayout.Neighbour(hazard.NearCell, hazard.Direction);
-			if (!dictionary.TryGetValue(key, out var value3))
+			if (!nodes.TryGetValue(key, out var approach))
 			{
 				throw new InvalidOperationException("Caine parkour approach is not solid.");
 			}
-			Vector3 vector = (Cell(stack, f, hazard.Cell) + Cell(stack, f, hazard.NearCell)) * 0.5f;
-			Quaternion quaternion = Quaternion.Euler(0f, (float)((hazard.Direction * 90 + 180) % 360), 0f);
-			List<CaineWaypoint> list = new List<CaineWaypoint>
+			Vector3 centre = (Cell(stack, f, hazard.Cell) + Cell(stack, f, hazard.NearCell)) * 0.5f;
+			Quaternion rotation = Quaternion.Euler(0f, (float)((hazard.Direction * 90 + 180) % 360), 0f);
+			List<CaineWaypoint> waypoints = new List<CaineWaypoint>
 			{
-				new CaineWaypoint(value3.Position),
-				new CaineWaypoint(vector + quaternion * new Vector3(0f, 0f, (float)(-hazard.Length) * 0.5f + 0.5f))
+				new CaineWaypoint(approach.Position),
+				new CaineWaypoint(centre + rotation * new Vector3(0f, 0f, -hazard.Length * 0.5f + 0.5f))
 			};
-			foreach (Vector3 item in CircusGeometry.ParkourSteps(hazard))
+			foreach (Vector3 step in CircusGeometry.ParkourSteps(hazard))
 			{
-				list.Add(new CaineWaypoint(vector + quaternion * item, jump: true));
+				waypoints.Add(new CaineWaypoint(centre + rotation * step, jump: true));
 			}
-			Vector3 vector2 = vector + quaternion * new Vector3(0f, 0f, (float)hazard.Length * 0.5f - ((hazard.LandingCell < 0) ? 1.25f : 0.85f));
-			list.Add(new CaineWaypoint(vector2, jump: true));
-			Node value4;
+			Vector3 end = centre + rotation * new Vector3(0f, 0f, hazard.Length * 0.5f - ((hazard.LandingCell < 0) ? 1.25f : 0.85f));
+			waypoints.Add(new CaineWaypoint(end, jump: true));
+			Node destination;
 			if (hazard.LandingCell >= 0)
 			{
-				if (!dictionary.TryGetValue(hazard.LandingCell, out value4))
+				if (!nodes.TryGetValue(hazard.LandingCell, out destination))
 				{
 					throw new InvalidOperationException("Caine parkour destination is not solid.");
 				}
-				list.Add(new CaineWaypoint(value4.Position));
+				waypoints.Add(new CaineWaypoint(destination.Position));
 			}
 			else
 			{
 				// A parkour run with no landing cell ends at a synthetic node numbered 10000 + Id.
 				// Such nodes are left out of the covered count.
-				value4 = new Node
+				destination = new Node
 				{
 					Cell = 10000 + hazard.Id,
-					Position = vector2
+					Position = end
 				};
-				dictionary.Add(value4.Cell, value4);
+				nodes.Add(destination.Cell, destination);
 			}
-			Link(value3, value4, list.ToArray());
+			Link(approach, destination, waypoints.ToArray());
 		}
-		Node node = dictionary[stack.StairCell(f)];
-		HashSet<Node> hashSet = new HashSet<Node> { node };
+		Node root = nodes[stack.StairCell(f)];
+		HashSet<Node> visited = new HashSet<Node> { root };
 		Queue<Node> queue = new Queue<Node>();
-		queue.Enqueue(node);
+		queue.Enqueue(root);
 		while (queue.Count > 0)
 		{
 			Node n = queue.Dequeue();
 			foreach (Edge edge in n.Edges)
 			{
-				Node node2 = edge.Other(n);
-				if (hashSet.Add(node2))
+				Node next = edge.Other(n);
+				if (visited.Add(next))
 				{
-					node2.Parent = n;
-					queue.Enqueue(node2);
+					next.Parent = n;
+					queue.Enqueue(next);
 				}
 			}
 		}
 		// Every node must be reachable from the stair cell, or the tour could not cover it.
-		if (hashSet.Count != dictionary.Count)
+		if (visited.Count != nodes.Count)
 		{
 			throw new InvalidOperationException("Caine cannot reach every solid maze cell on floor " + f);
 		}
 		covered = 0;
-		foreach (Node value5 in dictionary.Values)
+		foreach (Node node in nodes.Values)
 		{
-			if (value5.Cell < 10000)
+			if (node.Cell < 10000)
 			{
 				covered++;
 			}
 		}
 		// Shuffling with the floor's seed makes the tour the same for a given layout.
 		System.Random random = new System.Random(mazeLayout.Seed ^ 0x4351494E);
-		foreach (Node value6 in dictionary.Values)
+		foreach (Node node in nodes.Values)
 		{
-			for (int num2 = value6.Edges.Count - 1; num2 > 0; num2--)
+			for (int i = node.Edges.Count - 1; i > 0; i--)
 			{
-				int index = random.Next(num2 + 1);
-				Edge value7 = value6.Edges[num2];
-				value6.Edges[num2] = value6.Edges[index];
-				value6.Edges[index] = value7;
+				int index = random.Next(i + 1);
+				Edge swap = node.Edges[i];
+				node.Edges[i] = node.Edges[index];
+				node.Edges[index] = swap;
 			}
 		}
 		// This is an iterative depth-first walk that also records each backtrack step. Consecutive
 		// tour entries are therefore always linked by an edge.
-		List<Node> list2 = new List<Node> { node };
-		hashSet = new HashSet<Node> { node };
-		Stack<Node> stack2 = new Stack<Node>();
-		stack2.Push(node);
-		while (stack2.Count > 0)
+		List<Node> tour = new List<Node> { root };
+		visited = new HashSet<Node> { root };
+		Stack<Node> path = new Stack<Node>();
+		path.Push(root);
+		while (path.Count > 0)
 		{
-			Node node3 = stack2.Peek();
-			Node node4 = null;
-			foreach (Edge edge2 in node3.Edges)
+			Node top = path.Peek();
+			Node unvisited = null;
+			foreach (Edge edge in top.Edges)
 			{
-				if (!hashSet.Contains(edge2.Other(node3)))
+				if (!visited.Contains(edge.Other(top)))
 				{
-					node4 = edge2.Other(node3);
+					unvisited = edge.Other(top);
 					break;
 				}
 			}
-			if (node4 != null)
+			if (unvisited != null)
 			{
-				hashSet.Add(node4);
-				list2.Add(node4);
-				stack2.Push(node4);
+				visited.Add(unvisited);
+				tour.Add(unvisited);
+				path.Push(unvisited);
 				continue;
 			}
-			stack2.Pop();
-			if (stack2.Count > 0)
+			path.Pop();
+			if (path.Count > 0)
 			{
-				list2.Add(stack2.Peek());
+				tour.Add(path.Peek());
 			}
 		}
 		return new Floor
 		{
-			Root = node,
-			Tour = list2
+			Root = root,
+			Tour = tour
 		};
 	}
 
@@ -570,11 +569,11 @@ public sealed class CircusCaineRoute
 	private static void Traverse(List<CaineWaypoint> list, Node from, Node to)
 	{
 		Edge edge = null;
-		foreach (Edge edge2 in from.Edges)
+		foreach (Edge candidate in from.Edges)
 		{
-			if (edge2.Other(from) == to)
+			if (candidate.Other(from) == to)
 			{
-				edge = edge2;
+				edge = candidate;
 				break;
 			}
 		}
@@ -582,16 +581,16 @@ public sealed class CircusCaineRoute
 		{
 			throw new InvalidOperationException("Caine tour left the maze graph.");
 		}
-		bool flag = edge.A == from;
-		int num = edge.Points.Length;
-		for (int i = 1; i < num; i++)
+		bool forward = edge.A == from;
+		int count = edge.Points.Length;
+		for (int i = 1; i < count; i++)
 		{
 			// The jump flag belongs to a segment's end point. When walking an edge backwards, the
 			// flag is taken from the point that ended the same segment going forwards.
-			CaineWaypoint point = edge.Points[flag ? i : (num - 1 - i)];
-			if (!flag)
+			CaineWaypoint point = edge.Points[forward ? i : (count - 1 - i)];
+			if (!forward)
 			{
-				point.Jump = edge.Points[num - i].Jump;
+				point.Jump = edge.Points[count - i].Jump;
 			}
 			Add(list, point);
 		}
@@ -599,15 +598,15 @@ public sealed class CircusCaineRoute
 
 	private static void ToNode(List<CaineWaypoint> list, Node node)
 	{
-		List<Node> list2 = new List<Node> { node };
+		List<Node> path = new List<Node> { node };
 		while (node.Parent != null)
 		{
 			node = node.Parent;
-			list2.Add(node);
+			path.Add(node);
 		}
-		for (int num = list2.Count - 1; num > 0; num--)
+		for (int i = path.Count - 1; i > 0; i--)
 		{
-			Traverse(list, list2[num], list2[num - 1]);
+			Traverse(list, path[i], path[i - 1]);
 		}
 	}
 
@@ -615,64 +614,64 @@ public sealed class CircusCaineRoute
 	{
 		while (from != to)
 		{
-			// One flight links floor num to the floor above it. It is walked forwards going up and
+			// One flight climbs from height baseY to the floor above. It is walked forwards going up and
 			// reversed going down.
-			float num = (float)Math.Min(from, from + ((to > from) ? 1 : (-1))) * 12f;
-			Vector3[] array = new Vector3[10]
+			float baseY = Math.Min(from, from + ((to > from) ? 1 : (-1))) * MazeStack.FloorSpacing;
+			Vector3[] flight = new Vector3[10]
 			{
-				new Vector3(-35f, num, -14f),
-				new Vector3(-40f, num, -14f),
-				new Vector3(-40f, num, -10.5f),
-				new Vector3(-40f, num + 6f, 10.5f),
-				new Vector3(-40f, num + 6f, 13f),
-				new Vector3(-30f, num + 6f, 13f),
-				new Vector3(-30f, num + 6f, 10.5f),
-				new Vector3(-30f, num + 12f, -10.5f),
-				new Vector3(-30f, num + 12f, -14f),
-				new Vector3(-35f, num + 12f, -14f)
+				new Vector3(-35f, baseY, -14f),
+				new Vector3(-40f, baseY, -14f),
+				new Vector3(-40f, baseY, -10.5f),
+				new Vector3(-40f, baseY + 6f, 10.5f),
+				new Vector3(-40f, baseY + 6f, 13f),
+				new Vector3(-30f, baseY + 6f, 13f),
+				new Vector3(-30f, baseY + 6f, 10.5f),
+				new Vector3(-30f, baseY + MazeStack.FloorSpacing, -10.5f),
+				new Vector3(-30f, baseY + MazeStack.FloorSpacing, -14f),
+				new Vector3(-35f, baseY + MazeStack.FloorSpacing, -14f)
 			};
-			bool flag = to > from;
-			for (int i = 1; i < array.Length; i++)
+			bool up = to > from;
+			for (int i = 1; i < flight.Length; i++)
 			{
-				Add(route, new CaineWaypoint(array[flag ? i : (array.Length - 1 - i)]));
+				Add(route, new CaineWaypoint(flight[up ? i : (flight.Length - 1 - i)]));
 			}
-			from += (flag ? 1 : (-1));
+			from += (up ? 1 : (-1));
 		}
 	}
 
 	public CaineRoutePose Sample(double elapsed, float speed)
 	{
 		// The double modulo also wraps negative distances into 0..Length.
-		double num = (elapsed * (double)speed % Length + Length) % Length;
-		int num2 = 0;
-		int num3 = starts.Length - 1;
+		double distance = (elapsed * (double)speed % Length + Length) % Length;
+		int lo = 0;
+		int hi = starts.Length - 1;
 		// Binary search finds the segment where starts[lo] ≤ distance < starts[hi].
-		while (num2 + 1 < num3)
+		while (lo + 1 < hi)
 		{
-			int num4 = (num2 + num3) / 2;
-			if (starts[num4] <= num)
+			int mid = (lo + hi) / 2;
+			if (starts[mid] <= distance)
 			{
-				num2 = num4;
+				lo = mid;
 			}
 			else
 			{
-				num3 = num4;
+				hi = mid;
 			}
 		}
-		float num5 = (float)((num - starts[num2]) / (starts[num2 + 1] - starts[num2]));
-		Vector3 position = Points[num2].Position;
-		Vector3 position2 = Points[num2 + 1].Position;
-		Vector3 position3 = Vector3.Lerp(position, position2, num5);
-		bool jump = Points[num2 + 1].Jump;
+		float t = (float)((distance - starts[lo]) / (starts[lo + 1] - starts[lo]));
+		Vector3 start = Points[lo].Position;
+		Vector3 end = Points[lo + 1].Position;
+		Vector3 position = Vector3.Lerp(start, end, t);
+		bool jump = Points[lo + 1].Jump;
 		if (jump)
 		{
 			// Adds a parabolic hop that peaks at the midpoint: 4 × 0.5 × 0.5 × 0.7 = 0.7 units.
-			position3.y += 4f * num5 * (1f - num5) * 0.7f;
+			position.y += 4f * t * (1f - t) * 0.7f;
 		}
 		return new CaineRoutePose
 		{
-			Position = position3,
-			Direction = (position2 - position).normalized,
+			Position = position,
+			Direction = (end - start).normalized,
 			Airborne = jump
 		};
 	}
@@ -709,7 +708,7 @@ public sealed class CircusCaineEncounter
 		}
 		if (crossing)
 		{
-			until = clock + 6.0;
+			until = clock + HoldSeconds;
 		}
 		return clock < until;
 	}
