@@ -168,11 +168,9 @@ void MountainBoundary()
         GameObject collision=Node("MountainCollision_"+s); collision.layer=8; collision.AddComponent<MeshCollider>().sharedMesh=cliff;
         float mid=(s+.5f)*Mathf.PI*2/segments; Vector3 outward=new Vector3(Mathf.Sin(mid),0,Mathf.Cos(mid)); Vector3 foot=MountainFoot(mid); float arc=(rings[s+1,0]-rings[s,0]).magnitude;
         GameObject barrierNode=Node("BoundaryCliffBarrier"); barrierNode.layer=8;
-        barrierNode.transform.localPosition=foot+outward*2.5f+Vector3.up*16;
         // The collider is at least 6 tall and covers roughly the lower tier of the cliff.
         float barrierHeight=Mathf.Max(6,MountainPeak(mid)*.65f+.4f);
-        // This position replaces the one set just above. The box is centred half its height up,
-        // less 0.5.
+        // The box is centred half its height up, less 0.5.
         barrierNode.transform.localPosition=foot+outward*2.5f+Vector3.up*(barrierHeight*.5f-.5f);
         // The yaw is taken from the same 180 and 240 radii as the ellipse.
         barrierNode.transform.localRotation=Quaternion.Euler(0,Mathf.Atan2(240*Mathf.Sin(mid),180*Mathf.Cos(mid))*Mathf.Rad2Deg,0);

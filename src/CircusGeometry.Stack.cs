@@ -52,15 +52,14 @@ public sealed partial class CircusGeometry
                 OpaqueCeilings++;
                 if (!stack.IsHazardCell(floor, cell))
                     TiledFloor("MazeCellFloor", center + Vector3.down * .25f, new(CellSize, .5f, CellSize), "checker");
-                bool room = false;
                 // Only north and west hedges are built per cell; the shared south and east walls
                 // come from the neighbouring cell, which avoids doubled hedges.
                 int north = maze.Neighbour(cell, 0);
                 int west = maze.Neighbour(cell, 3);
                 // Bit 1 marks an opening to the north, and bit 8 an opening to the west.
-                if ((maze.Openings[cell] & 1) == 0 && (north < 0 || stack.ConnectorRoom(floor, north) == 0))
+                if ((maze.Openings[cell] & MazeLayout.North) == 0 && (north < 0 || stack.ConnectorRoom(floor, north) == 0))
                     Hedge(center + Vector3.forward * 3.5f, new(8.05f, HedgeHeight, HedgeThickness), cell + floor * 10000);
-                if ((maze.Openings[cell] & 8) == 0 && (west < 0 || stack.ConnectorRoom(floor, west) == 0))
+                if ((maze.Openings[cell] & MazeLayout.West) == 0 && (west < 0 || stack.ConnectorRoom(floor, west) == 0))
                     Hedge(center + Vector3.left * 3.5f, new(HedgeThickness, HedgeHeight, 8.05f), cell + 1000 + floor * 10000);
                 // The south hedge is added only on the first row and the east hedge only on the
                 // last column, because no neighbour supplies those outer walls.
@@ -70,11 +69,11 @@ public sealed partial class CircusGeometry
                     Hedge(center + Vector3.right * 3.5f, new(HedgeThickness, HedgeHeight, 8.05f), cell + 3000 + floor * 10000);
                 // The parity test puts a lamp on every other cell in a checkerboard pattern. For
                 // example, column 2 and row 4 sum to 6, which is even, so that cell gets a lamp.
-                if (!stack.IsHazardCell(floor, cell) && ((cell % maze.Width + cell / maze.Width) % 2 == 0 || cell == maze.MainCell || room))
+                if (!stack.IsHazardCell(floor, cell) && ((cell % maze.Width + cell / maze.Width) % 2 == 0 || cell == maze.MainCell))
                     StreetLamp(center + new Vector3(2.1f, 0, 2.1f), cell + floor * 1000, true);
                 if (!stack.IsHazardCell(floor, cell) && cell % 23 == 5) Pumpkin(center + new Vector3(2.5f, 0, -2.5f), .65f, cell);
                 if (!stack.IsHazardCell(floor, cell) && cell % 47 == 9) Corpse(center + new Vector3(2.4f, .02f, 1.3f), cell * 37);
-                if (!stack.IsHazardCell(floor, cell) && cell % 19 == 7 && (maze.Openings[cell] & 1) == 0)
+                if (!stack.IsHazardCell(floor, cell) && cell % 19 == 7 && (maze.Openings[cell] & MazeLayout.North) == 0)
                     WallEyes(center + new Vector3(0, 2.7f, 2.8f), .8f, 0, false);
             }
             if (stack.Count > 1)

@@ -4,11 +4,11 @@ namespace CircusLabyrinth;
 
 public sealed class CircusSlideGeometry
 {
+    public int UpperFloor;
+    public Vector3[] Points;
     /// <summary>
     /// Length must equal the summed segment lengths so that progress maps onto the whole path.
     /// </summary>
-    public int UpperFloor;
-    public Vector3[] Points;
     public float Length;
 
     /// <summary>
