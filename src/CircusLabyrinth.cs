@@ -74,7 +74,7 @@ internal static class CircusMobBridge
         }
         // One tall box covers the slide column through every floor. With 3 floors it is centred at
         // y=14 and is 36 high.
-        if (stack.Count > 1) Volume("JackAvoidSlides", new Vector3(35f, (stack.Count - 1) * 6f + 2f, 14f), new Vector3(21f, (stack.Count - 1) * 12f + 12f, 35f));
+        if (stack.Count > 1) Volume("JackAvoidSlides", new Vector3(35f, (stack.Count - 1) * 6f + 2f, 14f), new Vector3(21f, (stack.Count - 1) * MazeStack.FloorSpacing + 12f, 35f));
     }
 
     private static bool SafeGround(Vector3 world, bool connectors = false)
